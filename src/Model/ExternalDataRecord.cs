@@ -21,7 +21,7 @@ namespace Cyviria.MostraLog.Model
             var result = new ExternalDataRecord(timestamp);
             if (units != targetUnits)
                 temperature = PhyiscsUtilities.ConvertTemperature(temperature, units, targetUnits);
-            result.SetInternalValues(temperature, units, humidity);
+            result.SetInternalValues(temperature, targetUnits, humidity);
             return result;
         }
     }

@@ -71,7 +71,7 @@ namespace Cyviria.MostraLog.Model
                 }
                 record.SetInternalValues(temp_int, temperatureUnit, hum_int);
                 record.SetExternalValues(temp_ext, hum_ext);
-                record.SetAlarmValues(alarm_temp_above, alarm_temp_below, alarm_hum_above, alarm_hum_below);
+                record.SetAlarmValues(alarm_temp_below, alarm_temp_above, alarm_hum_below, alarm_hum_above);
                 return record;
             }
             catch

@@ -12,6 +12,7 @@ namespace Cyviria.MostraLog.View
     using System.Windows.Data;
     using System.Windows.Input;
     using System.Windows.Media;
+    using Localization = Cyviria.MostraLog.Localization;
 
     public partial class AnalyzeView : UserControl
     {

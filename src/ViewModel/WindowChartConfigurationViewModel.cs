@@ -264,12 +264,12 @@ namespace Cyviria.MostraLog.ViewModel
 
             if (propertyName == nameof(this.HumidityMinimum) && validationErrors != 0)
             {
-                SetDoubleMinMaxValue(ref humidityMaximum, humidityMaximum, HumidityMin, HumidityMax, LimitType.GreaterThan, this.HumidityMinimum, "HumidityAlertAbove");
+                SetDoubleMinMaxValue(ref humidityMaximum, humidityMaximum, HumidityMin, HumidityMax, LimitType.GreaterThan, this.HumidityMinimum, nameof(HumidityMaximum));
             }
 
             if (propertyName == nameof(this.HumidityMaximum) && validationErrors != 0)
             {
-                SetDoubleMinMaxValue(ref humidityMinimum, humidityMinimum, HumidityMin, HumidityMax, LimitType.LessThan, this.HumidityMaximum, "HumidityAlertBelow");
+                SetDoubleMinMaxValue(ref humidityMinimum, humidityMinimum, HumidityMin, HumidityMax, LimitType.LessThan, this.HumidityMaximum, nameof(HumidityMinimum));
             }
         }
 

@@ -844,12 +844,8 @@ namespace Cyviria.MostraLog.ViewModel
         /// </summary>
         private void ConvertToUnits(TemperatureUnit temperatureUnit)
         {
-            foreach (var dataSet in workspace.DataSets)
-            {
-                // Both mostlog and external datasets contain at least samples with temperature...
-                // So call this to ensure unit convervsion
-                dataSet.ConvertToUnits(temperatureUnit);
-            }
+            // Converts each data set and the workspace settings' unit, so files added later load in the new unit.
+            workspace.ConvertToUnits(temperatureUnit);
         }
 
         /// <summary>
@@ -865,7 +861,7 @@ namespace Cyviria.MostraLog.ViewModel
                 if (viewModel.ImportedRecords != null && viewModel.ImportedRecords.Any())
                 {
                     var progresController = await UserInteractionService.Instance.ShowProgressDialog(Localization.GetValue("stringApplyingData"), Localization.GetValue("stringWait"), false, true);
-                    var dataSet = await ExternalDataSet.CreateWithRecordsAsync(viewModel.SelectedFile, viewModel.ImportedRecords, viewModel.TemperatureUnit);
+                    var dataSet = await ExternalDataSet.CreateWithRecordsAsync(viewModel.SelectedFile, viewModel.ImportedRecords, this.workspace.Settings.TemperatureUnit);
 
                     await AddExternalDataSetAndSwitchToGraphView(dataSet);
 
