@@ -280,7 +280,8 @@ namespace Cyviria.MostraLog.Model
 				// If the data file delete throws, the archive folder is left untouched and false
 				// is returned.
 				File.Delete(DataFile);
-				Directory.Delete(archiveFolder, recursive: true);
+				if (IsArchiveAvailable)
+					Directory.Delete(archiveFolder, recursive: true);
 
 				return true;
 			}

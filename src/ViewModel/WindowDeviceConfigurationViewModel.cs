@@ -92,9 +92,9 @@ namespace Cyviria.MostraLog.ViewModel
 
         private void UpdateDeviceClock()
         {
-            // The shown clock follows local UTC time after the first tick, not the device's own
+            // The shown clock follows the PC's local time after the first tick, not the device's own
             // clock.
-            DeviceClock = DateTime.UtcNow;
+            DeviceClock = DateTime.Now;
         }
 
         private void ClockTimer_Tick(object sender, EventArgs e)

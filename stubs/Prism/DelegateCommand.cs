@@ -55,6 +55,9 @@ namespace Prism.Commands
 
         public static DelegateCommand FromAsyncHandler(Func<Task> executeMethod, Func<bool> canExecuteMethod = null)
             => new DelegateCommand(executeMethod, canExecuteMethod);
+
+        /// <summary>Runs the handler and returns its task.</summary>
+        public Task Execute() => ExecuteCore(null);
     }
 
     public class DelegateCommand<T> : DelegateCommandBase
