@@ -7,7 +7,9 @@ using log4net.Config;
 
 using System;
 using System.IO;
+using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace Cyviria.MostraLog
 {
@@ -38,6 +40,8 @@ namespace Cyviria.MostraLog
             Localization.LanguageChanged += (sender, e) => ApplyLanguage(app);
             Localization.SelectLanguage(ApplicationSettings.Current.LanguageIndex);
 
+            // The view models' commands capture this context to raise their changes on the UI thread.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
             var viewModel = new MainWindowViewModel();
             var window = new MainWindow { DataContext = viewModel };
             UserInteractionService.Instance.Register(window, viewModel);

@@ -67,20 +67,16 @@ namespace Cyviria.MostraLog.View
                     try
                     {
                         ChartDataContainer data = (ChartDataContainer)e.NewValue;
-                        // A null container leaves every line as it was; the clearing branches in
-                        // ApplyNewData and ApplyNewAlerts are not reached from here.
-                        if (data != null)
+                        // A null container clears every line. Data is applied before the alerts
+                        // and the zoom, so ZoomToFit measures the new points rather than the
+                        // previous set.
+                        ApplyNewData(viewXY.PointLineSeries, data, behavior.IsAbsoluteHumidityModeActive);
+                        ApplyNewAlerts(viewXY.PointLineSeries, data, behavior.IsAbsoluteHumidityModeActive);
+                        // Zooming is left to the container, which lets a refresh keep the
+                        // user's current zoom.
+                        if (data != null && data.ZoomToFit)
                         {
-                            // Data is applied before the alerts and the zoom, so ZoomToFit
-                            // measures the new points rather than the previous set.
-                            ApplyNewData(viewXY.PointLineSeries, data, behavior.IsAbsoluteHumidityModeActive);
-                            ApplyNewAlerts(viewXY.PointLineSeries, data, behavior.IsAbsoluteHumidityModeActive);
-                            // Zooming is left to the container, which lets a refresh keep the
-                            // user's current zoom.
-                            if (data.ZoomToFit)
-                            {
-                                viewXY.ZoomToFit();
-                            }
+                            viewXY.ZoomToFit();
                         }
                     }
                     catch { }

@@ -138,8 +138,14 @@ namespace Cyviria.MostraLog.ViewModel
             get { return isAbsoluteHumidityModeActive; }
             set
             {
-                if (SetProperty(ref isAbsoluteHumidityModeActive, value))
+                // The unit text changes first, so the chart's humidity axis has the new unit
+                // before the new mode refits it.
+                if (isAbsoluteHumidityModeActive != value)
+                {
+                    isAbsoluteHumidityModeActive = value;
                     OnPropertyChanged(nameof(HumidityUnitsText));
+                    OnPropertyChanged(nameof(IsAbsoluteHumidityModeActive));
+                }
             }
         }
 

@@ -33,6 +33,7 @@ namespace Cyviria.MostraLog.ViewModel
         private bool closeTrigger;
 
         private int validationErrors;
+        private bool isRechecking;
 
         private double temperatureMinimum;
         private double temperatureMaximum;
@@ -253,23 +254,34 @@ namespace Cyviria.MostraLog.ViewModel
 
             // When the other bound is still in error, it is checked again against the new value so
             // its error can clear.
-            if (propertyName == nameof(this.TemperatureMinimum) && validationErrors != 0)
+            // A re-check does not check this bound again in turn.
+            if (isRechecking)
+                return;
+            isRechecking = true;
+            try
             {
-                this.SetTempValue(ref temperatureMaximum, temperatureMaximum, LimitType.GreaterThan, this.TemperatureMinimum, nameof(TemperatureMaximum));
-            }
-            if (propertyName == nameof(this.TemperatureMaximum) && validationErrors != 0)
-            {
-                this.SetTempValue(ref temperatureMinimum, temperatureMinimum, LimitType.LessThan, this.TemperatureMaximum, nameof(TemperatureMinimum));
-            }
+                if (propertyName == nameof(this.TemperatureMinimum) && validationErrors != 0)
+                {
+                    this.SetTempValue(ref temperatureMaximum, temperatureMaximum, LimitType.GreaterThan, this.TemperatureMinimum, nameof(TemperatureMaximum));
+                }
+                if (propertyName == nameof(this.TemperatureMaximum) && validationErrors != 0)
+                {
+                    this.SetTempValue(ref temperatureMinimum, temperatureMinimum, LimitType.LessThan, this.TemperatureMaximum, nameof(TemperatureMinimum));
+                }
 
-            if (propertyName == nameof(this.HumidityMinimum) && validationErrors != 0)
-            {
-                SetDoubleMinMaxValue(ref humidityMaximum, humidityMaximum, HumidityMin, HumidityMax, LimitType.GreaterThan, this.HumidityMinimum, nameof(HumidityMaximum));
-            }
+                if (propertyName == nameof(this.HumidityMinimum) && validationErrors != 0)
+                {
+                    SetDoubleMinMaxValue(ref humidityMaximum, humidityMaximum, HumidityMin, HumidityMax, LimitType.GreaterThan, this.HumidityMinimum, nameof(HumidityMaximum));
+                }
 
-            if (propertyName == nameof(this.HumidityMaximum) && validationErrors != 0)
+                if (propertyName == nameof(this.HumidityMaximum) && validationErrors != 0)
+                {
+                    SetDoubleMinMaxValue(ref humidityMinimum, humidityMinimum, HumidityMin, HumidityMax, LimitType.LessThan, this.HumidityMaximum, nameof(HumidityMinimum));
+                }
+            }
+            finally
             {
-                SetDoubleMinMaxValue(ref humidityMinimum, humidityMinimum, HumidityMin, HumidityMax, LimitType.LessThan, this.HumidityMaximum, nameof(HumidityMinimum));
+                isRechecking = false;
             }
         }
 

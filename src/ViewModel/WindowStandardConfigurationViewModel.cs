@@ -40,6 +40,7 @@ namespace Cyviria.MostraLog.ViewModel
         /// disabled while it is not zero.
         /// </summary>
         private int validationErrors;
+        private bool isRechecking;
         private int recordingInterval;
         private int irSampleInterval;
         private bool isIrActive;
@@ -282,22 +283,33 @@ namespace Cyviria.MostraLog.ViewModel
 
             // While any validation error is pending, the paired field is checked again so an error
             // on it can clear once this side is fixed; the call may throw for that field.
-            if (propertyName == "TemperatureAlertBelow" && this.validationErrors != 0)
+            // A re-check does not check this bound again in turn.
+            if (isRechecking)
+                return;
+            isRechecking = true;
+            try
             {
-                SetAlertTempValue(ref this.temperatureAlertAbove, this.temperatureAlertAbove, LimitType.GreaterThan, this.TemperatureAlertBelow, "TemperatureAlertAbove");
-            }
-            if (propertyName == "TemperatureAlertAbove" && this.validationErrors != 0)
-            {
-                SetAlertTempValue(ref this.temperatureAlertBelow, this.temperatureAlertBelow, LimitType.LessThan, this.TemperatureAlertAbove, "TemperatureAlertBelow");
-            }
+                if (propertyName == "TemperatureAlertBelow" && this.validationErrors != 0)
+                {
+                    SetAlertTempValue(ref this.temperatureAlertAbove, this.temperatureAlertAbove, LimitType.GreaterThan, this.TemperatureAlertBelow, "TemperatureAlertAbove");
+                }
+                if (propertyName == "TemperatureAlertAbove" && this.validationErrors != 0)
+                {
+                    SetAlertTempValue(ref this.temperatureAlertBelow, this.temperatureAlertBelow, LimitType.LessThan, this.TemperatureAlertAbove, "TemperatureAlertBelow");
+                }
 
-            if (propertyName == "HumidityAlertBelow" && this.validationErrors != 0)
-            {
-                SetDoubleMinMaxValue(ref this.humidityAlertAbove, this.humidityAlertAbove, AlertHumidityMin, AlertHumidityMax, LimitType.GreaterThan, this.HumidityAlertBelow, "HumidityAlertAbove");
+                if (propertyName == "HumidityAlertBelow" && this.validationErrors != 0)
+                {
+                    SetDoubleMinMaxValue(ref this.humidityAlertAbove, this.humidityAlertAbove, AlertHumidityMin, AlertHumidityMax, LimitType.GreaterThan, this.HumidityAlertBelow, "HumidityAlertAbove");
+                }
+                if (propertyName == "HumidityAlertAbove" && this.validationErrors != 0)
+                {
+                    SetDoubleMinMaxValue(ref this.humidityAlertBelow, this.humidityAlertBelow, AlertHumidityMin, AlertHumidityMax, LimitType.LessThan, this.HumidityAlertAbove, "HumidityAlertBelow");
+                }
             }
-            if (propertyName == "HumidityAlertAbove" && this.validationErrors != 0)
+            finally
             {
-                SetDoubleMinMaxValue(ref this.humidityAlertBelow, this.humidityAlertBelow, AlertHumidityMin, AlertHumidityMax, LimitType.LessThan, this.HumidityAlertAbove, "HumidityAlertBelow");
+                isRechecking = false;
             }
         }
 

@@ -207,5 +207,17 @@ namespace MostraLog.Tests
                 (raw.TemperatureUnit, raw.MeasurementInterval, raw.IrSampleInterval, raw.LcdContrast,
                 raw.AlarmDelay, raw.AlarmTemperatureMax, raw.AlarmTemperatureMin, raw.AlarmHumidityMin));
         }
+
+        [Fact]
+        public void CorrectingALimitWhileAnErrorIsShownChecksThePairOnce()
+        {
+            var vm = new WindowStandardConfigurationViewModel(new DeviceConfiguration());
+            Assert.Throws<ValidationException>(() => vm.HumidityAlertAbove = "150");
+            vm.NotifyValidationResult(false);
+
+            vm.HumidityAlertAbove = "80";
+
+            Assert.Equal(80.0, double.Parse(vm.HumidityAlertAbove, Cyviria.MostraLog.Localization.CurrentLanguage));
+        }
     }
 }
