@@ -42,7 +42,7 @@ namespace Cyviria.MostraLog.Services
         {
             if (mainWindow == null)
                 return Task.FromResult(new ProgressDialogController());
-            return dispatcher.Invoke(async () =>
+            return OnUiThread(async () =>
             {
                 var controller = await ((Window)mainWindow).ShowProgressAsync(title, message, isCancelable);
                 if (isIndeterminate)
@@ -62,12 +62,12 @@ namespace Cyviria.MostraLog.Services
         {
             if (mainWindow == null)
                 return Task.FromResult(UserResponses.Cancel);
-            return Task.FromResult(dispatcher.Invoke(() => AskUser(message, allowedResponses)));
+            return Task.FromResult(OnUiThread(() => AskUser(message, allowedResponses)));
         }
 
         public bool ShowModalDialog(Type windowType, object viewModel)
         {
-            return mainWindow != null && dispatcher.Invoke(() =>
+            return mainWindow != null && OnUiThread(() =>
             {
                 var window = (Window)Activator.CreateInstance(windowType);
                 window.DataContext = viewModel;
@@ -78,17 +78,17 @@ namespace Cyviria.MostraLog.Services
 
         public string ShowOpenFileDialog(string title, string filter)
         {
-            return mainWindow == null ? null : dispatcher.Invoke(() => ShowFileDialog(new OpenFileDialog(), title, filter)?.FileName);
+            return mainWindow == null ? null : OnUiThread(() => ShowFileDialog(new OpenFileDialog(), title, filter)?.FileName);
         }
 
         public string[] ShowOpenFilesDialog(string title, string filter)
         {
-            return mainWindow == null ? null : dispatcher.Invoke(() => ShowFileDialog(new OpenFileDialog { Multiselect = true }, title, filter)?.FileNames);
+            return mainWindow == null ? null : OnUiThread(() => ShowFileDialog(new OpenFileDialog { Multiselect = true }, title, filter)?.FileNames);
         }
 
         public string ShowSaveFileDialog(string title, string filter)
         {
-            return mainWindow == null ? null : dispatcher.Invoke(() => ShowFileDialog(new SaveFileDialog(), title, filter)?.FileName);
+            return mainWindow == null ? null : OnUiThread(() => ShowFileDialog(new SaveFileDialog(), title, filter)?.FileName);
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace Cyviria.MostraLog.Services
         public void Print(Func<double, double, DocumentPaginator> layout, string description)
         {
             if (mainWindow != null)
-                dispatcher.Invoke(() => PrintDocument(layout, description));
+                _ = OnUiThread(() => PrintDocument(layout, description));
         }
 
         private UserResponses AskUser(string message, UserResponses allowedResponses)
@@ -115,16 +115,25 @@ namespace Cyviria.MostraLog.Services
             return dialog.ShowDialog((Window)mainWindow) == true ? dialog : null;
         }
 
-        private void PrintDocument(Func<double, double, DocumentPaginator> layout, string description)
+        /// <summary>
+        /// Runs on the UI thread; kept apart so that nothing of WPF's dispatching is needed before a window is registered.
+        /// </summary>
+        private T OnUiThread<T>(Func<T> function)
+        {
+            return dispatcher.Invoke(function);
+        }
+
+        private bool PrintDocument(Func<double, double, DocumentPaginator> layout, string description)
         {
             var printDialog = new PrintDialog();
             if (printDialog.ShowDialog() != true)
-                return;
+                return false;
             DocumentPaginator paginator = layout?.Invoke(printDialog.PrintableAreaWidth, printDialog.PrintableAreaHeight);
             if (paginator == null)
                 ShowMessage(Localization.GetValue("stringFailedPrinting"));
             else
                 printDialog.PrintDocument(paginator, description);
+            return paginator != null;
         }
     }
 }

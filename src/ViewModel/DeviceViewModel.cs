@@ -183,7 +183,7 @@ namespace Cyviria.MostraLog.ViewModel
 			// worker thread and the result reaches the listener as a sequence.
 			await Download(
 				(p, c) =>
-				Device.DownloadData(storageFolder, p, c).ToEnumerable())
+				Device.DownloadData(storageFolder, p, c)?.ToEnumerable() ?? Enumerable.Empty<string>())
 				.ConfigureAwait(false);
 		}
 
@@ -254,9 +254,9 @@ namespace Cyviria.MostraLog.ViewModel
 
 			progressController.SetIndeterminate();
 
-			// if no error occurred, notify all interested listeners (e.g. the main view model) that
+			// if no error occurred and files came, notify all interested listeners (e.g. the main view model) that
 			// some new measurements are ready to be presented in a PWM
-			if (errorMessage == null && NotifyDataFilesDownloaded(downloadedFiles, progressController))
+			if (errorMessage == null && downloadedFiles.Any() && NotifyDataFilesDownloaded(downloadedFiles, progressController))
 			{
 				// don't close the dialog as the processing is not yet finished
 				// in this case the processing will close the dialog when the job is done

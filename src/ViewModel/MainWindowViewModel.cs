@@ -765,6 +765,7 @@ namespace Cyviria.MostraLog.ViewModel
             else if (e.PropertyName == nameof(ActiveMode) && ActiveMode == ActiveModeWorkspace && Storage != null)
             {
                 Storage.ReadFolderStructure();
+                Storage.UpdateFileList(CurrentWorkspace);
             }
         }
 

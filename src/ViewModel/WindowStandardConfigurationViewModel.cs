@@ -382,6 +382,8 @@ namespace Cyviria.MostraLog.ViewModel
             // A new DeviceConfiguration supplies the defaults; the edited instance is changed only
             // when the user saves.
             var config = new DeviceConfiguration();
+            // Pending invalid limits are dropped first, so loading the defaults does not re-check them.
+            temperatureAlertBelow = temperatureAlertAbove = humidityAlertBelow = humidityAlertAbove = null;
             this.LoadConfiguration(config);
 
             this.SetDefaultsEx();

@@ -209,15 +209,32 @@ namespace MostraLog.Tests
         }
 
         [Fact]
-        public void CorrectingALimitWhileAnErrorIsShownChecksThePairOnce()
+        public async Task FailedDownloadNotifiesNobody()
+        {
+            File.WriteAllText(device.DataFile, "no status line\n");
+            var vm = new DeviceViewModel(device, storage);
+            var notified = false;
+            vm.DataFilesDownloaded += (s, e) => notified = true;
+
+            await vm.DownloadFromDeviceCommand.Execute();
+
+            Assert.False(notified);
+        }
+
+        [Fact]
+        public void PendingLimitErrorsNeitherLoopNorBlockDefaults()
         {
             var vm = new WindowStandardConfigurationViewModel(new DeviceConfiguration());
+            Func<string, double> value = text => double.Parse(text, Cyviria.MostraLog.Localization.CurrentLanguage);
             Assert.Throws<ValidationException>(() => vm.HumidityAlertAbove = "150");
             vm.NotifyValidationResult(false);
 
             vm.HumidityAlertAbove = "80";
+            Assert.Equal(80.0, value(vm.HumidityAlertAbove));
 
-            Assert.Equal(80.0, double.Parse(vm.HumidityAlertAbove, Cyviria.MostraLog.Localization.CurrentLanguage));
+            Assert.Throws<ValidationException>(() => vm.TemperatureAlertAbove = "150");
+            vm.SetDefaultsCommand.Execute();
+            Assert.Equal(new DeviceConfiguration().TemperatureAlertAbove, value(vm.TemperatureAlertAbove));
         }
     }
 }
