@@ -285,6 +285,12 @@ namespace Cyviria.MostraLog.Model
                         }
                     }
                 }
+                else
+                {
+                    // A line without the assigned field is reported with the text TryGetFieldValue gives.
+                    errorMessage = sValue;
+                    return null;
+                }
             }
             return ExternalDataRecord.Create(timestamp, temperature, temperatureUnit, this.targetUnits, humidity);
         }

@@ -70,6 +70,9 @@ namespace Cyviria.MostraLog.Model
                dewPoint = TempSmallerZeroWaterB * vLin / (TempSmallerZeroWaterA - vLin);
             else
                dewPoint = TempLargerEqualZeroB * vLin / (TempLargerEqualZeroA - vLin);
+
+            // The dew point is given in the unit of the temperature.
+            dewPoint = ConvertTemperature(dewPoint, TemperatureUnit.Celsius, units);
         }
 
         /// <summary>
