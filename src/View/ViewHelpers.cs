@@ -1,6 +1,8 @@
+using Cyviria.MostraLog.Model;
 using Cyviria.MostraLog.ViewModel;
 
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,6 +23,40 @@ namespace Cyviria.MostraLog.View
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             return true.Equals(value) ? Enum.Parse(targetType, (string)parameter) : Binding.DoNothing;
+        }
+    }
+
+    /// <summary>
+    /// Shows a <see cref="TemperatureUnit"/> as the unit symbol of the temperature axis.
+    /// </summary>
+    public sealed class TemperatureUnitToTextConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is TemperatureUnit unit && unit == TemperatureUnit.Fahrenheit ? "\u00B0F" : "\u00B0C";
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
+    /// Shows an enum value by the <see cref="DescriptionAttribute"/> of its field, or by its name without one.
+    /// </summary>
+    public sealed class EnumDescriptionConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            var field = value?.GetType().GetField(value.ToString());
+            var attribute = field == null ? null : (DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));
+            return attribute?.Description ?? value;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
         }
     }
 
