@@ -72,14 +72,16 @@ namespace Cyviria.MostraLog.Model
         public DeviceConfiguration StandardConfiguration { get; set; }
 
         /// <summary>
-        /// Replaces the whole settings file. Any failure returns false instead of throwing.
+        /// Replaces the whole settings file, creating its folder first. Any failure returns false instead of throwing.
         /// </summary>
         public Boolean Save()
         {
             try
             {
                 var serializer = new XmlSerializer(typeof(ApplicationSettings));
-                using (FileStream stream = new FileStream(GetFileName(), FileMode.Create, FileAccess.Write, FileShare.None))
+                string fileName = GetFileName();
+                _ = Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
+                using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     serializer.Serialize(stream, this);
                 }
@@ -92,13 +94,14 @@ namespace Cyviria.MostraLog.Model
         }
 
         /// <summary>
-        /// The path comes from the "SettingsFilePath" entry of the localConfig section. A missing
-        /// section or entry makes this throw, and both callers catch it.
+        /// The path comes from the "SettingsFilePath" entry of the localConfig section, with its
+        /// environment variables expanded. A missing section or entry makes this throw, and both
+        /// callers catch it.
         /// </summary>
         private static String GetFileName()
         {
             var localSettings = (LocalConfigSection)ConfigurationManager.GetSection(LocalConfigSection.SectionName);
-            return localSettings.Instances["SettingsFilePath"].Value;
+            return Environment.ExpandEnvironmentVariables(localSettings.Instances["SettingsFilePath"].Value);
         }
 
         /// <summary>

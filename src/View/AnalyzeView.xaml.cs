@@ -400,6 +400,21 @@ namespace Cyviria.MostraLog.View
             Initializing = false;
         }
 
+        /// <summary>
+        /// The chart loads only once, so for every other workspace shown (or its device list
+        /// filled) this does what Charting_Loaded does: a workspace with no device chosen yet gets
+        /// the first one and the view is fitted. A workspace that has one keeps it.
+        /// </summary>
+        private void DeviceList_TargetUpdated(object sender, DataTransferEventArgs e)
+        {
+            var workspace = (DataContext as ViewModel.MainWindowViewModel)?.CurrentWorkspace;
+            if (workspace == null || workspace.DeviceSerialNumbers.Count == 0 || !string.IsNullOrEmpty(workspace.SelectedDeviceSerialNumberFirst))
+                return;
+
+            workspace.SelectedDeviceSerialNumber = workspace.DeviceSerialNumbers[0];
+            charting.ViewXY.ZoomToFit();
+        }
+
         private void Charting_BeforeRendering(object sender, BeforeRenderingEventArgs e)
         {
             // Replaces the fixed label format set in the constructor, every render, with the

@@ -386,9 +386,9 @@ namespace Cyviria.MostraLog.ViewModel
                     // Runs on a pool thread, so PreviewData and its change notifications are
                     // raised off the UI thread.
                     DisposePreviewData();
-                    // int.Parse runs even in delimited mode, so FieldWidth has to stay a valid
-                    // integer there as well.
-                    dataImporter.Setup(this.FirstRowContainsConfig, this.SecondRowContainsNames, this.IsDelimitedConfigSelected, GetDelimiterString(), int.Parse(this.FieldWidth));
+                    // The width is parsed only in fixed-width mode, where it is used and has
+                    // passed validation above.
+                    dataImporter.Setup(this.FirstRowContainsConfig, this.SecondRowContainsNames, this.IsDelimitedConfigSelected, GetDelimiterString(), this.IsDelimitedConfigSelected ? 0 : int.Parse(this.FieldWidth));
 
                     this.PreviewData = dataImporter.GetPreviewData(this.SelectedFile);
                 }).ConfigureAwait(false);

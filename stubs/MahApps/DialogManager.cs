@@ -1,15 +1,24 @@
 // Stands in for MahApps.Metro's DialogManager.ShowProgressAsync: a small replacement written from the
-// program's callers, showing a plain non-modal WPF window instead of an in-window overlay.
+// program's callers, showing a plain WPF window instead of an in-window overlay. Like the overlay, it holds
+// the owner window (disabled, as a modal dialog does) until the job closes it.
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 namespace MahApps.Metro.Controls.Dialogs
 {
     public static class DialogManager
     {
+        /// <summary>Progress windows showing; the owner is enabled again when the last one closes. UI thread only.</summary>
+        static int showing;
+
+        [DllImport("user32.dll")]
+        static extern bool EnableWindow(IntPtr window, bool enable);
+
         /// <summary>Shows a progress window owned by <paramref name="owner"/>; callable from any thread.</summary>
         public static Task<ProgressDialogController> ShowProgressAsync(this Window owner, string title, string message, bool isCancelable)
         {
@@ -58,12 +67,19 @@ namespace MahApps.Metro.Controls.Dialogs
                 if (Interlocked.Exchange(ref pending, 1) == 0)
                     window.Dispatcher.BeginInvoke(apply);
             };
+            // Only the job closes it (after a Cancel too): the window's own X does nothing. The owner is
+            // enabled before the window closes, so that it gets the activation back.
+            var ownerHandle = new WindowInteropHelper(owner).Handle;
             controller.Closer = () => window.Dispatcher.InvokeAsync(() =>
             {
-                if (!closed)
-                    window.Close();
+                if (closed)
+                    return;
+                closed = true;
+                if (--showing == 0)
+                    _ = EnableWindow(ownerHandle, true);
+                window.Close();
             }).Task;
-            window.Closed += (s, e) => closed = true;
+            window.Closing += (s, e) => e.Cancel = !closed;
             cancel.Click += (s, e) =>
             {
                 cancel.IsEnabled = false;
@@ -72,6 +88,8 @@ namespace MahApps.Metro.Controls.Dialogs
 
             apply();
             window.Show();
+            if (showing++ == 0)
+                _ = EnableWindow(ownerHandle, false);
             return controller;
         }
     }

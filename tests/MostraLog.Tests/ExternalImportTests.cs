@@ -81,7 +81,7 @@ namespace MostraLog.Tests
         }
 
         [Fact]
-        public void ValidationReportsEmptyDelimiterAndBadFieldWidth()
+        public void ValidationReportsEmptyDelimiterAndBadFieldWidth_ClearedWidthLeavesDelimitedPreview()
         {
             var vm = Open(TemperatureUnit.Celsius, "x");
             Refresh(vm, () => vm.SelectedFieldDelimiter = FieldDelimiter.Custom);
@@ -93,12 +93,17 @@ namespace MostraLog.Tests
             Assert.True(vm.IsDataFormatConfigured);
 
             Refresh(vm, () => vm.IsDelimitedConfigSelected = false);
-            foreach (var width in new[] { "0", "x" })
+            foreach (var width in new[] { "0", "x", "" })
             {
                 vm.FieldWidth = width;
                 Assert.NotEmpty(vm["FieldWidth"]);
                 Assert.False(vm.IsDataFormatConfigured);
             }
+
+            // Back to delimited with the width still cleared: the preview is built again.
+            Refresh(vm, () => vm.IsDelimitedConfigSelected = true);
+            Assert.True(vm.IsDataFormatConfigured);
+            Assert.NotNull(vm.PreviewData);
         }
     }
 }

@@ -17,8 +17,9 @@ namespace MostraLog.Tests
     [Collection(SharedStateCollection.Name)]
     public class SettingsTests
     {
-        // The SettingsFilePath of this assembly's App.config, relative to the working folder.
-        const string SettingsFile = "MostraLogSettings.xml";
+        // This assembly's App.config gives the SettingsFilePath through this variable, in a folder not yet made.
+        static readonly string Home = Path.Combine(Path.GetTempPath(), "MostraLogSettingsTest");
+        static readonly string SettingsFile = Path.Combine(Home, "MostraLog", "MostraLogSettings.xml");
 
         static void Read() => AppDomain.CurrentDomain.SetData("r", ApplicationSettings.Current);
 
@@ -55,9 +56,11 @@ namespace MostraLog.Tests
         }
 
         [Fact]
-        public void SavesAtConfiguredPathAndReadsBack_MissingOrBrokenFileGivesDefaults()
+        public void SavesAtExpandedConfiguredPathAndReadsBack_MissingOrBrokenFileGivesDefaults()
         {
-            File.Delete(SettingsFile);
+            Environment.SetEnvironmentVariable("MOSTRALOG_TEST_HOME", Home);
+            if (Directory.Exists(Home))
+                Directory.Delete(Home, true);
             try
             {
                 AssertDefaults((ApplicationSettings)InNewDomain(Read));
@@ -74,7 +77,7 @@ namespace MostraLog.Tests
             }
             finally
             {
-                File.Delete(SettingsFile);
+                Directory.Delete(Home, true);
             }
         }
 
