@@ -63,7 +63,14 @@ namespace Cyviria.MostraLog.Model
 		public WorkspaceSettings Settings
 		{
 			get { return settings; }
-			set { settings = value; }
+			set
+			{
+				if (settings != null)
+					settings.PropertyChanged -= Settings_PropertyChanged;
+				settings = value;
+				if (settings != null)
+					settings.PropertyChanged += Settings_PropertyChanged;
+			}
 		}
 
 		/// <summary>
@@ -137,8 +144,7 @@ namespace Cyviria.MostraLog.Model
 			if (settings == null)
 				settings = new WorkspaceSettings();
 
-			// Handlers are attached only here; replacing Settings afterwards stops forwarding of
-			// its changes.
+			// The Settings setter moves this handler to a replacing settings object.
 			settings.PropertyChanged += Settings_PropertyChanged;
 		}
 	}

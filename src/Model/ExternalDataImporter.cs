@@ -58,8 +58,8 @@ namespace Cyviria.MostraLog.Model
             {
                 if (fileName != currentFile)
                 {
-                    currentFile = fileName;
                     currentPreview = GetLinesFromFile(fileName);
+                    currentFile = fileName;
                 }
                 if (currentPreview != null && currentPreview.Any())
                 {

@@ -176,7 +176,7 @@ namespace Cyviria.MostraLog.Model
 
         /// <summary>
         /// Input, status and reply travel in one unmanaged buffer that is used for both input and
-        /// output. Returns null if another call holds the device for more than one second.
+        /// output. Throws a TimeoutException if another call holds the device for more than one second.
         /// </summary>
         private byte[] ExecuteOperation(Operation operation, byte[] input = null)
         {
@@ -206,7 +206,7 @@ namespace Cyviria.MostraLog.Model
                 }
                 else
                 {
-                    return null; // timeout expired
+                    throw new TimeoutException("The device is busy"); // timeout expired
                 }
 
                 // Marshal to struct and return data

@@ -111,10 +111,13 @@ namespace Cyviria.MostraLog.Model
             OnIsBusyChanged();
             try
             {
-                for (var i = Devices.Count - 1; i >= 0; i--)
+                lock (syncObject)
                 {
-                    Devices[i].Dispose();
-                    Devices.RemoveAt(i);
+                    for (var i = Devices.Count - 1; i >= 0; i--)
+                    {
+                        Devices[i].Dispose();
+                        Devices.RemoveAt(i);
+                    }
                 }
 
                 foreach (Tuple<string, string, string> connection in GetMostraLogConnections())
@@ -234,7 +237,7 @@ namespace Cyviria.MostraLog.Model
 
                 if (baseObject != null)
                 {
-                    var mediaType = baseObject.Properties["MediaType"].Value.ToString();
+                    var mediaType = baseObject.Properties["MediaType"].Value?.ToString();
                     if ((string)baseObject.Properties["InterfaceType"].Value == "USB")
                     {
                         return (string) baseObject.Properties["PNPDeviceID"].Value;
@@ -271,7 +274,7 @@ namespace Cyviria.MostraLog.Model
             try
             {
                 // The lock covers only the duplicate check and the add, so a device reported by
-                // both refresh and an event is added once. The losing instance is never disposed.
+                // both refresh and an event is added once. The losing instance is disposed.
                 if (device.Initialize(pollingTimer))
                 {
                     lock (syncObject)
@@ -279,9 +282,11 @@ namespace Cyviria.MostraLog.Model
                         if (!Devices.Any(d => d.PnPDeviceId == pnpDeviceId))
                         {
                             Devices.Add(device);
+                            return;
                         }
                     }
                 }
+                device.Dispose();
             }
             finally
             {
@@ -301,10 +306,9 @@ namespace Cyviria.MostraLog.Model
         {
             lock (syncObject)
             {
-                if (!eventThreads.Contains(Thread.CurrentThread))
-                {
-                    eventThreads.Add(Thread.CurrentThread);
-                }
+                // A thread registers once per caller, so AddNewDevice inside a refresh or an event
+                // leaves it registered until the outer caller unregisters.
+                eventThreads.Add(Thread.CurrentThread);
             }
         }
 

@@ -21,7 +21,7 @@ namespace Cyviria.MostraLog.Model
 
 		/// <summary>
 		/// Bumping either version makes older builds refuse the new file, since Load rejects any
-		/// header whose major or minor number is above its own.
+		/// header whose major number, or minor number under the same major, is above its own.
 		/// </summary>
 		private static readonly byte MajorFileVersion = 2;
 		private static readonly byte MinorFileVersion = 0;
@@ -133,7 +133,14 @@ namespace Cyviria.MostraLog.Model
 		public WorkspaceSettings Settings
 		{
 			get { return settings; }
-			set { settings = value; }
+			set
+			{
+				if (settings != null)
+					settings.PropertyChanged -= Settings_PropertyChanged;
+				settings = value;
+				if (settings != null)
+					settings.PropertyChanged += Settings_PropertyChanged;
+			}
 		}
 
 		#endregion
@@ -284,7 +291,7 @@ namespace Cyviria.MostraLog.Model
 						return null;
 
 					// newer file versions are not supported
-					if (header.MajorVersion > MajorFileVersion || header.MinorVersion > MinorFileVersion)
+					if (header.MajorVersion > MajorFileVersion || (header.MajorVersion == MajorFileVersion && header.MinorVersion > MinorFileVersion))
 						return null;
 
 					// The body is a second length-prefixed message directly after the header, in
@@ -385,8 +392,8 @@ namespace Cyviria.MostraLog.Model
 			if (dataSets == null)
 				dataSets = new ObservableCollection<DataSet>();
 
-			// Handlers are attached only here, so replacing the collection or the Settings
-			// property elsewhere would stop dirty tracking.
+			// Handlers are attached here, so replacing the collection elsewhere would stop dirty
+			// tracking; the Settings setter moves the settings handler to a new settings object.
 			dataSets.CollectionChanged += Datasets_CollectionChanged;
 
 			if (settings == null)

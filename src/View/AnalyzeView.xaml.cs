@@ -522,7 +522,7 @@ namespace Cyviria.MostraLog.View
         private void ViewXY_Xaxis_RangeChanged(object sender, RangeChangedEventArgs e)
         {
             // Keeps the time axis within 0 to MaximumZoomOutMaxTime and at least 600 s wide. The
-            // span check uses the unclipped values. For example, 1000..1300 becomes 1000..1600.
+            // span check uses the clipped values. For example, 1000..1300 becomes 1000..1600.
             bool clipRanges = false;
             var newMax = e.NewMax;
             var newMin = e.NewMin;
@@ -542,12 +542,9 @@ namespace Cyviria.MostraLog.View
             }
 
             // Clip the Max value to match minimum allowed zoom range.
-            if (e.NewMax - e.NewMin <= MinimumZoomInRangeTime)
+            if (newMax - newMin < MinimumZoomInRangeTime)
             {
                 clipRanges = true;
-                // When the span is too small, this replaces any start clipped above with the
-                // requested start.
-                newMin = e.NewMin;
                 newMax = newMin + MinimumZoomInRangeTime;
             }
 

@@ -132,6 +132,8 @@ namespace Cyviria.MostraLog.ViewModel
             };
             var stream = new MemoryStream();
             chart.SaveToStream(stream, Arction.Wpf.SemibindableCharting.TargetImageFormat.JPEG, (int) Math.Max(width, height),  (int) Math.Min(width, height));
+            // The chart leaves the stream at its end; the image is decoded from its start.
+            stream.Position = 0;
 
             image.BeginInit();
             image.StreamSource = stream;

@@ -392,11 +392,25 @@ namespace Cyviria.MostraLog.ViewModel
 		private async Task FinishedChangeDeviceName()
 		{
 			this.ShowDeviceNameIsVisible = true;
+			var previousName = this.Name;
 			this.Name = this.NameToChange;
 			// The name is copied to the device before saving so the saved configuration contains
-			// it.
+			// it; if saving fails, the device and the view get the previous name back.
 			this.Device.Name = this.Name;
-			var ret = await Task.Run(() => Device.SaveConfiguration());
+			bool ret;
+			try
+			{
+				ret = await Task.Run(() => Device.SaveConfiguration());
+			}
+			catch
+			{
+				ret = false;
+			}
+			if (!ret)
+			{
+				this.Name = this.Device.Name = previousName;
+				UserInteractionService.Instance.ShowMessage(Localization.GetValue("stringFailedConfiguringDevice"));
+			}
 			this.EditDeviceNameIsVisible = false;
 		}
 		private bool CanClearDevice()

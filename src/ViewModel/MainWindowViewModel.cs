@@ -92,8 +92,8 @@ namespace Cyviria.MostraLog.ViewModel
             {
                 // The handler is detached from the previous workspace before the field changes, so
                 // file updates of a workspace that is no longer current do not refresh the storage
-                // view.
-                if (currentWorkspace != null)
+                // view. The same workspace assigned again keeps its handler.
+                if (currentWorkspace != null && currentWorkspace != value)
                     currentWorkspace.FileUpdateEventCallback -= WorkspaceViewModel_OnFileUpdateEvent;
 
                 if (SetProperty(ref currentWorkspace, value))
@@ -369,16 +369,24 @@ namespace Cyviria.MostraLog.ViewModel
                 // get all files from the source path
                 string[] filesInSource = Directory.GetFiles(sourcePath);
 
-                foreach (string sourceFile in filesInSource)
+                try
                 {
-                    string fileName = Path.GetFileName(sourceFile);
-                    string destinationFile = Path.Combine(destinationPath, fileName);
+                    foreach (string sourceFile in filesInSource)
+                    {
+                        string fileName = Path.GetFileName(sourceFile);
+                        string destinationFile = Path.Combine(destinationPath, fileName);
 
-                    // Existing files with the same name are overwritten.
-                    File.Copy(sourceFile, destinationFile, true);
+                        // Existing files with the same name are overwritten.
+                        File.Copy(sourceFile, destinationFile, true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Failed to copy the sample data!", ex);
+                    UserInteractionService.Instance.ShowMessage(Localization.GetValue("stringUnknownError"));
                 }
                 // The progress dialog is closed on both paths, so it never stays open after a
-                // missing source folder. An exception from copying skips this close.
+                // missing source folder or a failed copy.
                 await progressController.CloseAsync().ConfigureAwait(false);
             }
             else
@@ -564,8 +572,10 @@ namespace Cyviria.MostraLog.ViewModel
                     await Task.Run(() => Storage.ReadFolderStructure()).ConfigureAwait(false);
                     await Storage.UpdateFileListAsync(CurrentWorkspace);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.Error("Failed to read the download folder!", ex);
+                    UserInteractionService.Instance.ShowMessage(string.Format(Localization.GetValue("stringInvalidDownloadFolder"), downloadTarget));
                 }
             }
             else
@@ -728,7 +738,7 @@ namespace Cyviria.MostraLog.ViewModel
 
         private async Task<bool> ZipFiles(string filename, string folder, string fileFilter)
         {
-            await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // An existing file with the same name is deleted first, because
                 // ZipArchiveMode.Create cannot write into an existing archive.
@@ -748,7 +758,6 @@ namespace Cyviria.MostraLog.ViewModel
                 }
                 return true;
             });
-            return false;
         }
 
         private async void MainWindowViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -166,9 +166,8 @@ namespace Cyviria.MostraLog.ViewModel
             if (Path.GetExtension(fullPath).CompareTo(".txt") == 0)
             {
                 var fmv = new DataFileViewModel(fullPath);
-                // BeginInvoke makes this add asynchronous, unlike the synchronous folder add
-                // above.
-                this.uiDispatcher.BeginInvoke(new Action(() => vm.Files.Add(fmv)));
+                // Added synchronously, like the folder above, so a delete that follows finds it.
+                this.uiDispatcher.Invoke(() => vm.Files.Add(fmv));
             }
         }
 

@@ -253,8 +253,8 @@ namespace Cyviria.MostraLog.ViewModel
             this.OnPropertyChanged(propertyName);
 
             // When the other bound is still in error, it is checked again against the new value so
-            // its error can clear.
-            // A re-check does not check this bound again in turn.
+            // its error can clear; if it is still invalid, it keeps its error and this valid value
+            // stands. A re-check does not check this bound again in turn.
             if (isRechecking)
                 return;
             isRechecking = true;
@@ -278,6 +278,9 @@ namespace Cyviria.MostraLog.ViewModel
                 {
                     SetDoubleMinMaxValue(ref humidityMinimum, humidityMinimum, HumidityMin, HumidityMax, LimitType.LessThan, this.HumidityMaximum, nameof(HumidityMinimum));
                 }
+            }
+            catch (ValidationException)
+            {
             }
             finally
             {

@@ -92,9 +92,8 @@ namespace Cyviria.MostraLog.ViewModel
 
         private void UpdateDeviceClock()
         {
-            // The shown clock follows the PC's local time after the first tick, not the device's own
-            // clock.
-            DeviceClock = DateTime.Now;
+            // The shown clock follows the device's own clock, which the polling timer reads.
+            DeviceClock = device.Clock;
         }
 
         private void ClockTimer_Tick(object sender, EventArgs e)

@@ -384,13 +384,17 @@ namespace Cyviria.MostraLog.ViewModel
                 await Task.Run(() =>
                 {
                     // Runs on a pool thread, so PreviewData and its change notifications are
-                    // raised off the UI thread.
-                    DisposePreviewData();
-                    // The width is parsed only in fixed-width mode, where it is used and has
-                    // passed validation above.
-                    dataImporter.Setup(this.FirstRowContainsConfig, this.SecondRowContainsNames, this.IsDelimitedConfigSelected, GetDelimiterString(), this.IsDelimitedConfigSelected ? 0 : int.Parse(this.FieldWidth));
+                    // raised off the UI thread. Refreshes started by quick changes take turns on
+                    // the shared importer, and each one reads the settings current at its turn.
+                    lock (dataImporter)
+                    {
+                        DisposePreviewData();
+                        // The width is parsed only in fixed-width mode, where it is used and has
+                        // passed validation above.
+                        dataImporter.Setup(this.FirstRowContainsConfig, this.SecondRowContainsNames, this.IsDelimitedConfigSelected, GetDelimiterString(), this.IsDelimitedConfigSelected ? 0 : int.Parse(this.FieldWidth));
 
-                    this.PreviewData = dataImporter.GetPreviewData(this.SelectedFile);
+                        this.PreviewData = dataImporter.GetPreviewData(this.SelectedFile);
+                    }
                 }).ConfigureAwait(false);
             }
         }

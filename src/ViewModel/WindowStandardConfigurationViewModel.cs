@@ -282,8 +282,8 @@ namespace Cyviria.MostraLog.ViewModel
             OnPropertyChanged(propertyName);
 
             // While any validation error is pending, the paired field is checked again so an error
-            // on it can clear once this side is fixed; the call may throw for that field.
-            // A re-check does not check this bound again in turn.
+            // on it can clear once this side is fixed; if that field is still invalid, it keeps its
+            // error and this valid value stands. A re-check does not check this bound again in turn.
             if (isRechecking)
                 return;
             isRechecking = true;
@@ -306,6 +306,9 @@ namespace Cyviria.MostraLog.ViewModel
                 {
                     SetDoubleMinMaxValue(ref this.humidityAlertBelow, this.humidityAlertBelow, AlertHumidityMin, AlertHumidityMax, LimitType.LessThan, this.HumidityAlertAbove, "HumidityAlertBelow");
                 }
+            }
+            catch (ValidationException)
+            {
             }
             finally
             {
@@ -406,8 +409,7 @@ namespace Cyviria.MostraLog.ViewModel
             this.config.AlertDelay = this.AlertDelay;
             this.config.AlertInsensitiveDelay = this.AlertInsensitiveDelay;
 
-            // If one value fails to parse, the values after it keep their earlier contents and the
-            // method still goes on to StoreConfigEx.
+            // If one value fails to parse, a message is shown and the exception stops the save.
             try
             {
                 this.config.TemperatureAlertBelow = double.Parse(this.TemperatureAlertBelow, Localization.CurrentLanguage);
@@ -418,6 +420,7 @@ namespace Cyviria.MostraLog.ViewModel
             catch
             {
                 UserInteractionService.Instance.ShowMessage(Localization.GetValue("stringUnknownError"));
+                throw;
             }
 
             this.StoreConfigEx();

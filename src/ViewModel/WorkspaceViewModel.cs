@@ -53,6 +53,11 @@ namespace Cyviria.MostraLog.ViewModel
         private List<DataRecord> sortedMostraLogRecordsSelectionTwo;
         private List<DataRecord> sortedMostraLogRecordsSelectionThree;
 
+        /// <summary>
+        /// Counts the started chart rebuilds, so that only the latest one shows its result.
+        /// </summary>
+        private int chartDataRequests;
+
         #endregion
 
         #region Constructors
@@ -148,15 +153,14 @@ namespace Cyviria.MostraLog.ViewModel
         {
             get
             {
-                // Index 1 is read whenever the list is not empty and entry 0 does not match, so a
-                // one-element list with a non-matching value throws ArgumentOutOfRangeException.
+                // Index 1 is read only when the list has a second entry.
                 if (this.DeviceSerialNumbers.Count > 0 && selectedDeviceSerialNumber != null)
                 {
                     if (this.DeviceSerialNumbers[0] == selectedDeviceSerialNumber)
                     {
                         return selectedDeviceSerialNumberFirst;
                     }
-                    else if (this.DeviceSerialNumbers[1] == selectedDeviceSerialNumber)
+                    else if (this.DeviceSerialNumbers.Count > 1 && this.DeviceSerialNumbers[1] == selectedDeviceSerialNumber)
                     {
                         return selectedDeviceSerialNumberAdditional;
                     }
@@ -178,7 +182,7 @@ namespace Cyviria.MostraLog.ViewModel
             {
                 SetProperty(ref selectedDeviceSerialNumber, value);
 
-                // The same index 1 access as in the getter applies here.
+                // The same guarded index 1 access as in the getter applies here.
                 if (DeviceSerialNumbers.Count > 0 && selectedDeviceSerialNumber != null)
                 {
                     if (this.DeviceSerialNumbers[0] == selectedDeviceSerialNumber)
@@ -188,7 +192,7 @@ namespace Cyviria.MostraLog.ViewModel
                         ShowAdditionalData = false;
                         ShowThirdData = false;
                     }
-                    else if (this.DeviceSerialNumbers[1] == selectedDeviceSerialNumber)
+                    else if (this.DeviceSerialNumbers.Count > 1 && this.DeviceSerialNumbers[1] == selectedDeviceSerialNumber)
                     {
                         SetProperty(ref selectedDeviceSerialNumberAdditional, value, nameof(this.SelectedDeviceSerialNumber));
                         ShowFirstData = false;
@@ -709,9 +713,8 @@ namespace Cyviria.MostraLog.ViewModel
             TableData = null;
             TableData = tmp;
 
-            // The final true is the same value PrepareChartData passes when no date range is set,
-            // so here it is passed without checking DateRangeIsSet.
-            var chartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, workspace.DataSets, true).ConfigureAwait(false);
+            // The final flag is the one PrepareChartData passes, so a saved date range is kept.
+            var chartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, workspace.DataSets, !workspace.Settings.DateRangeIsSet).ConfigureAwait(false);
             ChartData = chartData;
         }
 
@@ -773,16 +776,15 @@ namespace Cyviria.MostraLog.ViewModel
 
             sortedMostraLogRecords = GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets);
             sortedExternalRecords = GetUniqueSortedRecords<ExternalDataSet>(this.workspace.DataSets);
-            // With no first device chosen, all three slots get every device's records. All three
-            // checks test the first slot, so an empty first slot overrides the choices in the
-            // second and third.
+            // With no first device chosen, the first slot gets every device's records; the second
+            // and third slots hold their own device's records, or none while they are not chosen.
             sortedMostraLogRecordsSelectionOne = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberFirst));
-            sortedMostraLogRecordsSelectionTwo = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
+            sortedMostraLogRecordsSelectionTwo = string.IsNullOrEmpty(SelectedDeviceSerialNumberAdditional) ? new List<DataRecord>()
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberAdditional));
-            sortedMostraLogRecordsSelectionThree = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
+            sortedMostraLogRecordsSelectionThree = string.IsNullOrEmpty(SelectedDeviceSerialNumberThird) ? new List<DataRecord>()
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberThird));
             CreateTableView();
@@ -797,6 +799,8 @@ namespace Cyviria.MostraLog.ViewModel
         /// </summary>
         private async Task PrepareChartData()
         {
+            var request = System.Threading.Interlocked.Increment(ref chartDataRequests);
+
             // A saved date range is pushed into AnalyzeView before the table filter reads
             // MinimumDate and MaximumDate.
             if (workspace.Settings.DateRangeIsSet)
@@ -812,14 +816,18 @@ namespace Cyviria.MostraLog.ViewModel
             sortedMostraLogRecordsSelectionOne = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberFirst));
-            sortedMostraLogRecordsSelectionTwo = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
+            sortedMostraLogRecordsSelectionTwo = string.IsNullOrEmpty(SelectedDeviceSerialNumberAdditional) ? new List<DataRecord>()
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberAdditional));
-            sortedMostraLogRecordsSelectionThree = string.IsNullOrEmpty(SelectedDeviceSerialNumberFirst) ? GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets)
+            sortedMostraLogRecordsSelectionThree = string.IsNullOrEmpty(SelectedDeviceSerialNumberThird) ? new List<DataRecord>()
                                                 : GetUniqueSortedRecords<MostraLogDataSet>(this.workspace.DataSets.OfType<MostraLogDataSet>()
                                                                                                                    .Where(d => (d.DeviceSerialNumber + " " + d.DeviceName) == SelectedDeviceSerialNumberThird));
-            // First create the container for viewing the data in a chart
-            ChartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, this.workspace.DataSets, !workspace.Settings.DateRangeIsSet);
+            // First create the container for viewing the data in a chart; a rebuild started in the
+            // meantime supersedes this one.
+            var chartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, this.workspace.DataSets, !workspace.Settings.DateRangeIsSet);
+            if (request != chartDataRequests)
+                return;
+            ChartData = chartData;
             // Then create the table view
             CreateTableView();
 
@@ -1199,7 +1207,7 @@ namespace Cyviria.MostraLog.ViewModel
             {
                 // Fire and forget: the task is not awaited, so exceptions are not observed here.
                 // One user selection can raise several notifications and therefore start several
-                // overlapping rebuilds.
+                // overlapping rebuilds; only the latest one shows its result.
                 this.PrepareChartData().ConfigureAwait(false);
             }
         }

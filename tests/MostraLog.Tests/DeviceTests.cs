@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
-using System.Timers;
+using System.Windows.Threading;
 using System.Windows.Input;
 using Cyviria.MostraLog.Model;
 using Cyviria.MostraLog.ViewModel;
@@ -48,7 +50,7 @@ namespace MostraLog.Tests
         Device Open()
         {
             var d = new Device("pnp", "path", drive);
-            Assert.True(d.Initialize(new Timer()));
+            Assert.True(d.Initialize(new System.Timers.Timer()));
             return d;
         }
 
@@ -85,6 +87,19 @@ namespace MostraLog.Tests
             Assert.True(device.SaveClock());
             Assert.True(device.Refresh());
             Assert.InRange((device.Clock - DateTime.Now).TotalSeconds, -5, 5);
+
+            // While another call holds the logger past the timeout, nothing is stored and failure is reported.
+            var busy = (SemaphoreSlim)typeof(ScsiDevice).GetField("scsiSemaphore", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scsi);
+            busy.Wait();
+            try
+            {
+                Assert.False(scsi.StoreClock(new ScsiDevice.Clock { Year = 2001, Month = 2, Day = 3 }));
+                Assert.False(scsi.StoreConfig(new ScsiDevice.ConfigResponse { DeviceName = new byte[32] }));
+            }
+            finally
+            {
+                busy.Release();
+            }
         }
 
         [Fact]
@@ -139,7 +154,16 @@ namespace MostraLog.Tests
         [Fact]
         public async Task ConfigurationDialogWritesItsValuesToTheLogger()
         {
+            Assert.True(scsi.StoreClock(new ScsiDevice.Clock { Year = 2001, Month = 2, Day = 3, Hour = 4 }));
+            Assert.True(device.Refresh());
             var vm = new WindowDeviceConfigurationViewModel(device);
+
+            // The dialog's clock ticks on with the logger's clock, not the PC's.
+            var frame = new DispatcherFrame();
+            new DispatcherTimer(TimeSpan.FromSeconds(1.5), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
+            Dispatcher.PushFrame(frame);
+            Assert.Equal(device.Clock, vm.DeviceClock);
+            Assert.Equal(2001, vm.DeviceClock.Year);
             vm.TemperatureUnit = TemperatureUnit.Celsius;
             Assert.Throws<ValidationException>(() => vm.TemperatureAlertAbove = "150");
             vm.DeviceName = "Cellar";
@@ -181,6 +205,13 @@ namespace MostraLog.Tests
 
             using (var d = Open())
                 Assert.Equal("Lab", d.Name);
+
+            // A logger unplugged before the save keeps its name, and so does the view.
+            ((ICommand)vm.ChangeDeviceNameCommand).Execute(null);
+            vm.NameToChange = "Hall";
+            device.Dispose();
+            await vm.FinishedChangeDeviceNameCommand.Execute();
+            Assert.Equal(("Lab", "Lab", false, true), (vm.Name, device.Name, vm.EditDeviceNameIsVisible, vm.ShowDeviceNameIsVisible));
         }
 
         [Fact]
@@ -193,8 +224,13 @@ namespace MostraLog.Tests
             vm.IsIrActive = false;
             vm.LcdContrast = 4;
             vm.AlertDelay = 1;
-            vm.HumidityAlertBelow = "15";
 
+            // A limit that is no number stops the save; the window stays open.
+            vm.HumidityAlertBelow = "x";
+            await vm.SaveCommand.Execute();
+            Assert.False(vm.CloseTrigger);
+
+            vm.HumidityAlertBelow = "15";
             await vm.SaveCommand.Execute();
             Assert.True(vm.CloseTrigger);
             Assert.Equal((TemperatureUnit.Fahrenheit, 10, DeviceConfiguration.IrOff, -4, 211.8, 32.0, 15.0),
