@@ -167,17 +167,17 @@ namespace Cyviria.MostraLog.Model
 		{
 			// Every temperature-valued field is converted from the current unit before
 			// TemperatureUnit changes; reordering would convert with the wrong source unit.
-			Temperature = PhyiscsUtilities.ConvertTemperature(Temperature, TemperatureUnit, newUnit);
-			DewPoint = PhyiscsUtilities.ConvertTemperature(DewPoint, TemperatureUnit, newUnit);
+			Temperature = PhysicsUtilities.ConvertTemperature(Temperature, TemperatureUnit, newUnit);
+			DewPoint = PhysicsUtilities.ConvertTemperature(DewPoint, TemperatureUnit, newUnit);
 
 			// Alarm limits are temperatures too and follow the record unit; humidity limits stay
 			// unchanged.
-			TempAlarmMax = PhyiscsUtilities.ConvertTemperature(TempAlarmMax, TemperatureUnit, newUnit);
-			TempAlarmMin = PhyiscsUtilities.ConvertTemperature(TempAlarmMin, TemperatureUnit, newUnit);
+			TempAlarmMax = PhysicsUtilities.ConvertTemperature(TempAlarmMax, TemperatureUnit, newUnit);
+			TempAlarmMin = PhysicsUtilities.ConvertTemperature(TempAlarmMin, TemperatureUnit, newUnit);
 			if (TemperatureExternal != null)
-				TemperatureExternal = PhyiscsUtilities.ConvertTemperature(TemperatureExternal.Value, TemperatureUnit, newUnit);
+				TemperatureExternal = PhysicsUtilities.ConvertTemperature(TemperatureExternal.Value, TemperatureUnit, newUnit);
 			if (DewPointExternal != null)
-				DewPointExternal = PhyiscsUtilities.ConvertTemperature(DewPointExternal.Value, TemperatureUnit, newUnit);
+				DewPointExternal = PhysicsUtilities.ConvertTemperature(DewPointExternal.Value, TemperatureUnit, newUnit);
 
 			// Set last so each conversion above used the old unit as its source; the dew point was
 			// already converted rather than recomputed.
@@ -198,7 +198,7 @@ namespace Cyviria.MostraLog.Model
 
 			// Writes straight to the backing fields so the derived values always match the stored
 			// temperature, unit and humidity.
-			PhyiscsUtilities.CalculateAbsHumidityAndDewPoint(temperature, TemperatureUnit, humidityRel, out humidityAbs, out dewPoint);
+			PhysicsUtilities.CalculateAbsHumidityAndDewPoint(temperature, TemperatureUnit, humidityRel, out humidityAbs, out dewPoint);
 		}
 
 		/// <summary>
@@ -217,7 +217,7 @@ namespace Cyviria.MostraLog.Model
 			{
 				// Uses the record's TemperatureUnit, so SetInternalValues must be called first to
 				// set it.
-				PhyiscsUtilities.CalculateAbsHumidityAndDewPoint(temperature.Value, TemperatureUnit, humidityRel.Value, out double humAbsExternal, out double dewPointExternal);
+				PhysicsUtilities.CalculateAbsHumidityAndDewPoint(temperature.Value, TemperatureUnit, humidityRel.Value, out double humAbsExternal, out double dewPointExternal);
 				HumidityExternalAbs = humAbsExternal;
 				DewPointExternal = dewPointExternal;
 			}

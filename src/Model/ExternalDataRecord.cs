@@ -20,7 +20,7 @@ namespace Cyviria.MostraLog.Model
         {
             var result = new ExternalDataRecord(timestamp);
             if (units != targetUnits)
-                temperature = PhyiscsUtilities.ConvertTemperature(temperature, units, targetUnits);
+                temperature = PhysicsUtilities.ConvertTemperature(temperature, units, targetUnits);
             result.SetInternalValues(temperature, targetUnits, humidity);
             return result;
         }

@@ -63,11 +63,11 @@ namespace Cyviria.MostraLog.Model
                 // Temperatures are converted to the requested unit. Humidity has no unit.
                 if (temperatureUnit != tempUnits)
                 {
-                    temp_int = PhyiscsUtilities.ConvertTemperature(temp_int, tempUnits, temperatureUnit);
-                    alarm_temp_above = PhyiscsUtilities.ConvertTemperature(alarm_temp_above, tempUnits, temperatureUnit);
-                    alarm_temp_below = PhyiscsUtilities.ConvertTemperature(alarm_temp_below, tempUnits, temperatureUnit);
+                    temp_int = PhysicsUtilities.ConvertTemperature(temp_int, tempUnits, temperatureUnit);
+                    alarm_temp_above = PhysicsUtilities.ConvertTemperature(alarm_temp_above, tempUnits, temperatureUnit);
+                    alarm_temp_below = PhysicsUtilities.ConvertTemperature(alarm_temp_below, tempUnits, temperatureUnit);
                     if (temp_ext != null)
-                        temp_ext = PhyiscsUtilities.ConvertTemperature(temp_ext.Value, tempUnits, temperatureUnit);
+                        temp_ext = PhysicsUtilities.ConvertTemperature(temp_ext.Value, tempUnits, temperatureUnit);
                 }
                 record.SetInternalValues(temp_int, temperatureUnit, hum_int);
                 record.SetExternalValues(temp_ext, hum_ext);

@@ -205,8 +205,8 @@ namespace Cyviria.MostraLog.Model
         /// </summary>
         protected override void ConvertToUnitsEx(TemperatureUnit newUnit)
         {
-            this.AlertTemperatureAbove = PhyiscsUtilities.ConvertTemperature(this.AlertTemperatureAbove, this.TemperatureUnit, newUnit);
-            this.AlertTemperatureBelow = PhyiscsUtilities.ConvertTemperature(this.AlertTemperatureBelow, this.TemperatureUnit, newUnit);
+            this.AlertTemperatureAbove = PhysicsUtilities.ConvertTemperature(this.AlertTemperatureAbove, this.TemperatureUnit, newUnit);
+            this.AlertTemperatureBelow = PhysicsUtilities.ConvertTemperature(this.AlertTemperatureBelow, this.TemperatureUnit, newUnit);
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace Cyviria.MostraLog.Model
                 throw new InvalidOperationException("No temperature units where expected");
             input = input.Remove(input.Length - 1);
             var temperature = Double.Parse(input, CultureInfo.InvariantCulture);
-            return PhyiscsUtilities.ConvertTemperature(temperature, units, this.TemperatureUnit);
+            return PhysicsUtilities.ConvertTemperature(temperature, units, this.TemperatureUnit);
         }
 
         /// <summary>

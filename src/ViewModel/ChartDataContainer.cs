@@ -197,9 +197,9 @@ namespace Cyviria.MostraLog.ViewModel
                         container.HumidityRelativeAlertAbove[i] = new SeriesPoint(x, record.HumAlarmMax);
 
                         // Humidty relative -> absolute for mol. Segmented line can only be connected to one value -.-
-                        container.HumidityAbsoluteAlertBelow[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertBelow[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMin));
-                        container.HumidityAbsoluteAlertAbove[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertAbove[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMax));
 
                         // When the record carries an external temperature, the absolute humidity
@@ -214,9 +214,9 @@ namespace Cyviria.MostraLog.ViewModel
                             // arrays, and each point carries its own x instead.
                             externalTemperature.Add(new SeriesPoint(x, record.TemperatureExternal.Value));
                             // Alarms are always based on external temperature <-> hum. conversion.
-                            container.HumidityAbsoluteAlertBelow[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertBelow[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMin));
-                            container.HumidityAbsoluteAlertAbove[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertAbove[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMax));
                         }
                         if (record.HumidityExternal != null)
@@ -266,11 +266,11 @@ namespace Cyviria.MostraLog.ViewModel
                         container.HumidityRelativeAlertAboveAdditional[i] = new SeriesPoint(x, record.HumAlarmMax);
 
                         // Humidty relative -> absolute for mol. Segmented line can only be connected to one value -.-
-                        container.HumidityAbsoluteAlertBelowAdditional[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertBelowAdditional[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMin));
                         // Converted at the internal temperature. This is overwritten below when an
                         // external temperature is present.
-                        container.HumidityAbsoluteAlertAboveAdditional[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertAboveAdditional[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMax));
 
                         // Same order as for the first logger: the external temperature conversion
@@ -279,9 +279,9 @@ namespace Cyviria.MostraLog.ViewModel
                         {
                             externalTemperature.Add(new SeriesPoint(x, record.TemperatureExternal.Value));
                             // Alarms are always based on external temperature <-> hum. conversion.
-                            container.HumidityAbsoluteAlertBelowAdditional[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertBelowAdditional[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMin));
-                            container.HumidityAbsoluteAlertAboveAdditional[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertAboveAdditional[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMax));
                         }
                         if (record.HumidityExternal != null)
@@ -329,11 +329,11 @@ namespace Cyviria.MostraLog.ViewModel
                         container.HumidityRelativeAlertAboveThird[i] = new SeriesPoint(x, record.HumAlarmMax);
 
                         // Humidty relative -> absolute for mol. Segmented line can only be connected to one value -.-
-                        container.HumidityAbsoluteAlertBelowThird[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertBelowThird[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMin));
                         // Converted at the internal temperature. This is overwritten below when an
                         // external temperature is present.
-                        container.HumidityAbsoluteAlertAboveThird[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                        container.HumidityAbsoluteAlertAboveThird[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                             record.Temperature, record.TemperatureUnit, record.HumAlarmMax));
 
                         // Same order as for the first logger: the external temperature replaces
@@ -342,9 +342,9 @@ namespace Cyviria.MostraLog.ViewModel
                         {
                             externalTemperature.Add(new SeriesPoint(x, record.TemperatureExternal.Value));
                             // Alarms are always based on external temperature <-> hum. conversion.
-                            container.HumidityAbsoluteAlertBelowThird[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertBelowThird[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMin));
-                            container.HumidityAbsoluteAlertAboveThird[i] = new SeriesPoint(x, PhyiscsUtilities.CalculateAbsHumidity(
+                            container.HumidityAbsoluteAlertAboveThird[i] = new SeriesPoint(x, PhysicsUtilities.CalculateAbsHumidity(
                                 record.TemperatureExternal.Value, record.TemperatureUnit, record.HumAlarmMax));
                         }
                         if (record.HumidityExternal != null)

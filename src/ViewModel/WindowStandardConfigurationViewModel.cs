@@ -110,13 +110,13 @@ namespace Cyviria.MostraLog.ViewModel
                     {
                         // Writes the field directly to skip the range check: a converted value,
                         // such as a Fahrenheit limit below 16.0, could otherwise be rejected.
-                        this.temperatureAlertBelow = PhyiscsUtilities.ConvertTemperature(doubleValue, oldValue, value).ToString(DoubleValuesFormat, Localization.CurrentLanguage);
+                        this.temperatureAlertBelow = PhysicsUtilities.ConvertTemperature(doubleValue, oldValue, value).ToString(DoubleValuesFormat, Localization.CurrentLanguage);
                         OnPropertyChanged("TemperatureAlertBelow");
                     }
 
                     if (double.TryParse(this.TemperatureAlertAbove, NumberStyles.Float, Localization.CurrentLanguage, out doubleValue))
                     {
-                        this.temperatureAlertAbove = PhyiscsUtilities.ConvertTemperature(doubleValue, oldValue, value).ToString(DoubleValuesFormat, Localization.CurrentLanguage);
+                        this.temperatureAlertAbove = PhysicsUtilities.ConvertTemperature(doubleValue, oldValue, value).ToString(DoubleValuesFormat, Localization.CurrentLanguage);
                         OnPropertyChanged("TemperatureAlertAbove");
                     }
                 }

@@ -46,16 +46,16 @@ namespace MostraLog.Tests
         [Fact]
         public void AbsoluteHumidityAndDewPointAtKnownPoints()
         {
-            PhyiscsUtilities.CalculateAbsHumidityAndDewPoint(20, TemperatureUnit.Celsius, 50, out var abs, out var dew);
+            PhysicsUtilities.CalculateAbsHumidityAndDewPoint(20, TemperatureUnit.Celsius, 50, out var abs, out var dew);
             Assert.Equal(8.64, abs, 2);
             Assert.Equal(9.27, dew, 2);
-            PhyiscsUtilities.CalculateAbsHumidityAndDewPoint(-10, TemperatureUnit.Celsius, 80, out abs, out dew);
+            PhysicsUtilities.CalculateAbsHumidityAndDewPoint(-10, TemperatureUnit.Celsius, 80, out abs, out dew);
             Assert.Equal(1.88, abs, 2);
             Assert.Equal(-12.8, dew, 1);
-            PhyiscsUtilities.CalculateAbsHumidityAndDewPoint(68, TemperatureUnit.Fahrenheit, 50, out abs, out dew);
+            PhysicsUtilities.CalculateAbsHumidityAndDewPoint(68, TemperatureUnit.Fahrenheit, 50, out abs, out dew);
             Assert.Equal(8.64, abs, 2);
             Assert.Equal(48.7, dew, 1);
-            Assert.Equal(1.88, PhyiscsUtilities.CalculateAbsHumidity(14, TemperatureUnit.Fahrenheit, 80), 2);
+            Assert.Equal(1.88, PhysicsUtilities.CalculateAbsHumidity(14, TemperatureUnit.Fahrenheit, 80), 2);
         }
     }
 }

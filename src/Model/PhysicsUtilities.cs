@@ -7,7 +7,7 @@ namespace Cyviria.MostraLog.Model
     /// temperature and relative humidity with a Magnus-type formula, choosing separate constants
     /// below 0 °C.
     /// </summary>
-    static class PhyiscsUtilities
+    static class PhysicsUtilities
     {
         private const double TempAbsoluteZero = -273.15;
         private const double TempLargerEqualZeroA = 7.5;
@@ -17,7 +17,7 @@ namespace Cyviria.MostraLog.Model
         private const double TempSmallerZeroIceA = 9.5;
         private const double TempSmallerZeroIceB = 265.5;
         private const double UniversalGasConstant = 8314.3;
-        private const double MolecularWeightFog = 18.016;
+        private const double MolecularWeightWaterVapor = 18.016;
 
         public static double CelsiusToFahrenheit(double celsius)
         {
@@ -81,7 +81,7 @@ namespace Cyviria.MostraLog.Model
         /// </summary>
         private static double CalculateAbsHumidity(double tempInCelsius, double vapor)
         {
-            return 100000.0 * MolecularWeightFog / UniversalGasConstant * (vapor / (tempInCelsius - TempAbsoluteZero));
+            return 100000.0 * MolecularWeightWaterVapor / UniversalGasConstant * (vapor / (tempInCelsius - TempAbsoluteZero));
         }
 
         /// <summary>
