@@ -83,9 +83,9 @@ namespace Cyviria.MostraLog.Model
             var configBuffer = new byte[CommandStringBufferSize];
             try
             {
-                Array.Copy(config.DeviceName, configBuffer, 14);
+                Array.Copy(config.DeviceName, configBuffer, CommandStringBufferSize);
                 ExecuteOperation(Operation.SetDeviceNameHead, configBuffer);
-                Array.Copy(config.DeviceName, 14, configBuffer, 0, 14);
+                Array.Copy(config.DeviceName, CommandStringBufferSize, configBuffer, 0, CommandStringBufferSize);
                 ExecuteOperation(Operation.SetDeviceNameTail, configBuffer);
                 // Each Int32 becomes 4 little-endian bytes that are copied into the CDB.
                 ExecuteOperation(Operation.SetMeasurementInterval, BitConverter.GetBytes(config.MeasurementInterval));

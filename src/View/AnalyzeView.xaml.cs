@@ -473,15 +473,15 @@ namespace Cyviria.MostraLog.View
                 charting.ViewXY.XAxes[0].SetRange(min, max);
 
                 // Right Y-axis
-                if (charting.ViewXY.YAxes[1].Units.Text == "%")
+                if (charting.ViewXY.YAxes[AxisIndexHumidity].Units.Text == "%")
                 {
-                    charting.ViewXY.YAxes[1].Minimum = MinimumRelativeHumidity;
-                    charting.ViewXY.YAxes[1].Maximum = MaximumRelativeHumidity;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Minimum = MinimumRelativeHumidity;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Maximum = MaximumRelativeHumidity;
                 }
                 else
                 {
-                    charting.ViewXY.YAxes[1].Minimum = MinimumAbsoluteHumidity;
-                    charting.ViewXY.YAxes[1].Maximum = MaximumAbsoluteHumidity;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Minimum = MinimumAbsoluteHumidity;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Maximum = MaximumAbsoluteHumidity;
                 }
 
                 // Left Y-axis
@@ -489,12 +489,12 @@ namespace Cyviria.MostraLog.View
                 switch (unit)
                 {
                     case TemperatureUnit.Celsius:
-                        charting.ViewXY.YAxes[0].Minimum = MinimumTemperatureCelsius;
-                        charting.ViewXY.YAxes[0].Maximum = MaximumTemperatureCelsius;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Minimum = MinimumTemperatureCelsius;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Maximum = MaximumTemperatureCelsius;
                         break;
                     case TemperatureUnit.Fahrenheit:
-                        charting.ViewXY.YAxes[0].Minimum = MinimumTemperatureFahrenheit;
-                        charting.ViewXY.YAxes[0].Maximum = MaximumTemperatureFahrenheit;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Minimum = MinimumTemperatureFahrenheit;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Maximum = MaximumTemperatureFahrenheit;
                         break;
                     default:
                         throw new InvalidOperationException("Unexpected temperature unit encountered: " + unit);
@@ -580,49 +580,49 @@ namespace Cyviria.MostraLog.View
         private void UpdateViewData()
         {
             // Keep track of view state for zooming and panning
-            if (charting.ViewXY.YAxes[1].Units.Text == "%")  // Right Y-axis
+            if (charting.ViewXY.YAxes[AxisIndexHumidity].Units.Text == "%")  // Right Y-axis
             {
                 // The axis is clamped first and the limit is read back from it, so the stored
                 // value never exceeds the scroll bound. For example, a minimum of -5 %RH is stored
                 // as 0.
-                if (charting.ViewXY.YAxes[1].Minimum < MinimumScrollRelativeHumidity)
+                if (charting.ViewXY.YAxes[AxisIndexHumidity].Minimum < MinimumScrollRelativeHumidity)
                 {
-                    charting.ViewXY.YAxes[1].Minimum = MinimumScrollRelativeHumidity;
-                    MinimumRelativeHumidity = charting.ViewXY.YAxes[1].Minimum;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Minimum = MinimumScrollRelativeHumidity;
+                    MinimumRelativeHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Minimum;
                 }
                 else
                 {
-                    MinimumRelativeHumidity = charting.ViewXY.YAxes[1].Minimum;
+                    MinimumRelativeHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Minimum;
                 }
-                if (charting.ViewXY.YAxes[1].Maximum > MaximumScrollRelativeHumidity)
+                if (charting.ViewXY.YAxes[AxisIndexHumidity].Maximum > MaximumScrollRelativeHumidity)
                 {
-                    charting.ViewXY.YAxes[1].Maximum = MaximumScrollRelativeHumidity;
-                    MaximumRelativeHumidity = charting.ViewXY.YAxes[1].Maximum;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Maximum = MaximumScrollRelativeHumidity;
+                    MaximumRelativeHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Maximum;
                 }
                 else
                 {
-                    MaximumRelativeHumidity = charting.ViewXY.YAxes[1].Maximum;
+                    MaximumRelativeHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Maximum;
                 }
             }
             else
             {
-                if (charting.ViewXY.YAxes[1].Minimum < MinimumScrollAbsoluteHumidity)
+                if (charting.ViewXY.YAxes[AxisIndexHumidity].Minimum < MinimumScrollAbsoluteHumidity)
                 {
-                    charting.ViewXY.YAxes[1].Minimum = MinimumScrollAbsoluteHumidity;
-                    MinimumAbsoluteHumidity = charting.ViewXY.YAxes[1].Minimum;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Minimum = MinimumScrollAbsoluteHumidity;
+                    MinimumAbsoluteHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Minimum;
                 }
                 else
                 {
-                    MinimumAbsoluteHumidity = charting.ViewXY.YAxes[1].Minimum;
+                    MinimumAbsoluteHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Minimum;
                 }
-                if (charting.ViewXY.YAxes[1].Maximum > MaximumScrollAbsoluteHumidity)
+                if (charting.ViewXY.YAxes[AxisIndexHumidity].Maximum > MaximumScrollAbsoluteHumidity)
                 {
-                    charting.ViewXY.YAxes[1].Maximum = MaximumScrollAbsoluteHumidity;
-                    MaximumAbsoluteHumidity = charting.ViewXY.YAxes[1].Maximum;
+                    charting.ViewXY.YAxes[AxisIndexHumidity].Maximum = MaximumScrollAbsoluteHumidity;
+                    MaximumAbsoluteHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Maximum;
                 }
                 else
                 {
-                    MaximumAbsoluteHumidity = charting.ViewXY.YAxes[1].Maximum;
+                    MaximumAbsoluteHumidity = charting.ViewXY.YAxes[AxisIndexHumidity].Maximum;
                 }
             }
 
@@ -631,44 +631,44 @@ namespace Cyviria.MostraLog.View
             switch (unit)
             {
                 case TemperatureUnit.Celsius:
-                    if (charting.ViewXY.YAxes[0].Minimum < MinimumScrollTemperatureCelsius)
+                    if (charting.ViewXY.YAxes[AxisIndexTemperature].Minimum < MinimumScrollTemperatureCelsius)
                     {
-                        charting.ViewXY.YAxes[0].Minimum = MinimumScrollTemperatureCelsius;
-                        MinimumTemperatureCelsius = charting.ViewXY.YAxes[0].Minimum;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Minimum = MinimumScrollTemperatureCelsius;
+                        MinimumTemperatureCelsius = charting.ViewXY.YAxes[AxisIndexTemperature].Minimum;
                     }
                     else
                     {
-                        MinimumTemperatureCelsius = charting.ViewXY.YAxes[0].Minimum;
+                        MinimumTemperatureCelsius = charting.ViewXY.YAxes[AxisIndexTemperature].Minimum;
                     }
-                    if (charting.ViewXY.YAxes[0].Maximum > MaximumScrollTemperatureCelsius)
+                    if (charting.ViewXY.YAxes[AxisIndexTemperature].Maximum > MaximumScrollTemperatureCelsius)
                     {
-                        charting.ViewXY.YAxes[0].Maximum = MaximumScrollTemperatureCelsius;
-                        MaximumTemperatureCelsius = charting.ViewXY.YAxes[0].Maximum;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Maximum = MaximumScrollTemperatureCelsius;
+                        MaximumTemperatureCelsius = charting.ViewXY.YAxes[AxisIndexTemperature].Maximum;
                     }
                     else
                     {
-                        MaximumTemperatureCelsius = charting.ViewXY.YAxes[0].Maximum;
+                        MaximumTemperatureCelsius = charting.ViewXY.YAxes[AxisIndexTemperature].Maximum;
                     }
                     break;
 
                 case TemperatureUnit.Fahrenheit:
-                    if (charting.ViewXY.YAxes[0].Minimum < MinimumScrollTemperatureFahrenheit)
+                    if (charting.ViewXY.YAxes[AxisIndexTemperature].Minimum < MinimumScrollTemperatureFahrenheit)
                     {
-                        charting.ViewXY.YAxes[0].Minimum = MinimumScrollTemperatureFahrenheit;
-                        MinimumTemperatureFahrenheit = charting.ViewXY.YAxes[0].Minimum;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Minimum = MinimumScrollTemperatureFahrenheit;
+                        MinimumTemperatureFahrenheit = charting.ViewXY.YAxes[AxisIndexTemperature].Minimum;
                     }
                     else
                     {
-                        MinimumTemperatureFahrenheit = charting.ViewXY.YAxes[0].Minimum;
+                        MinimumTemperatureFahrenheit = charting.ViewXY.YAxes[AxisIndexTemperature].Minimum;
                     }
-                    if (charting.ViewXY.YAxes[0].Maximum > MaximumScrollTemperatureFahrenheit)
+                    if (charting.ViewXY.YAxes[AxisIndexTemperature].Maximum > MaximumScrollTemperatureFahrenheit)
                     {
-                        charting.ViewXY.YAxes[0].Maximum = MaximumScrollTemperatureFahrenheit;
-                        MaximumTemperatureFahrenheit = charting.ViewXY.YAxes[0].Maximum;
+                        charting.ViewXY.YAxes[AxisIndexTemperature].Maximum = MaximumScrollTemperatureFahrenheit;
+                        MaximumTemperatureFahrenheit = charting.ViewXY.YAxes[AxisIndexTemperature].Maximum;
                     }
                     else
                     {
-                        MaximumTemperatureFahrenheit = charting.ViewXY.YAxes[0].Maximum;
+                        MaximumTemperatureFahrenheit = charting.ViewXY.YAxes[AxisIndexTemperature].Maximum;
                     }
                     break;
 

@@ -121,31 +121,31 @@ namespace Cyviria.MostraLog.View
         {
             if (data != null)
             {
-                series[8].Points = data.TemperatureAlertAbove;
-                series[9].Points = data.TemperatureAlertBelow;
-                series[18].Points = data.TemperatureAlertAboveAdditional;
-                series[19].Points = data.TemperatureAlertBelowAdditional;
-                series[28].Points = data.TemperatureAlertAboveThird;
-                series[29].Points = data.TemperatureAlertBelowThird;
+                series[AnalyzeView.AlertSeriesTemperatureMax].Points = data.TemperatureAlertAbove;
+                series[AnalyzeView.AlertSeriesTemperatureMin].Points = data.TemperatureAlertBelow;
+                series[AnalyzeView.AlertSeriesTemperatureMaxAdditional].Points = data.TemperatureAlertAboveAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMinAdditional].Points = data.TemperatureAlertBelowAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMaxThird].Points = data.TemperatureAlertAboveThird;
+                series[AnalyzeView.AlertSeriesTemperatureMinThird].Points = data.TemperatureAlertBelowThird;
                 // The humidity thresholds must use the same unit as the humidity lines, so this
                 // choice has to follow the same flag that SetHumiditySeries uses.
                 if (isAbsoluteHumidityModeActive == true)
                 {
-                    series[10].Points = data.HumidityAbsoluteAlertAbove;
-                    series[11].Points = data.HumidityAbsoluteAlertBelow;
-                    series[20].Points = data.HumidityAbsoluteAlertAboveAdditional;
-                    series[21].Points = data.HumidityAbsoluteAlertBelowAdditional;
-                    series[30].Points = data.HumidityAbsoluteAlertAboveThird;
-                    series[31].Points = data.HumidityAbsoluteAlertBelowThird;
+                    series[AnalyzeView.AlertSeriesHumidityMax].Points = data.HumidityAbsoluteAlertAbove;
+                    series[AnalyzeView.AlertSeriesHumidityMin].Points = data.HumidityAbsoluteAlertBelow;
+                    series[AnalyzeView.AlertSeriesHumidityMaxAdditional].Points = data.HumidityAbsoluteAlertAboveAdditional;
+                    series[AnalyzeView.AlertSeriesHumidityMinAdditional].Points = data.HumidityAbsoluteAlertBelowAdditional;
+                    series[AnalyzeView.AlertSeriesHumidityMaxThird].Points = data.HumidityAbsoluteAlertAboveThird;
+                    series[AnalyzeView.AlertSeriesHumidityMinThird].Points = data.HumidityAbsoluteAlertBelowThird;
                 }
                 else
                 {
-                    series[10].Points = data.HumidityRelativeAlertAbove;
-                    series[11].Points = data.HumidityRelativeAlertBelow;
-                    series[20].Points = data.HumidityRelativeAlertAboveAdditional;
-                    series[21].Points = data.HumidityRelativeAlertBelowAdditional;
-                    series[30].Points = data.HumidityRelativeAlertAboveThird;
-                    series[31].Points = data.HumidityRelativeAlertBelowThird;
+                    series[AnalyzeView.AlertSeriesHumidityMax].Points = data.HumidityRelativeAlertAbove;
+                    series[AnalyzeView.AlertSeriesHumidityMin].Points = data.HumidityRelativeAlertBelow;
+                    series[AnalyzeView.AlertSeriesHumidityMaxAdditional].Points = data.HumidityRelativeAlertAboveAdditional;
+                    series[AnalyzeView.AlertSeriesHumidityMinAdditional].Points = data.HumidityRelativeAlertBelowAdditional;
+                    series[AnalyzeView.AlertSeriesHumidityMaxThird].Points = data.HumidityRelativeAlertAboveThird;
+                    series[AnalyzeView.AlertSeriesHumidityMinThird].Points = data.HumidityRelativeAlertBelowThird;
                 }
             }
             else
@@ -194,23 +194,23 @@ namespace Cyviria.MostraLog.View
         {
             if (data != null)
             {
-                series[0].Points = data.TemperatureInternal;
-                series[1].Points = data.TemperatureExternal;
-                series[12].Points = data.TemperatureInternalAdditional;
-                series[13].Points = data.TemperatureExternalAdditional;
-                series[22].Points = data.TemperatureInternalThird;
-                series[23].Points = data.TemperatureExternalThird;
+                series[AnalyzeView.SeriesIndexTempInt].Points = data.TemperatureInternal;
+                series[AnalyzeView.SeriesIndexTempExt].Points = data.TemperatureExternal;
+                series[AnalyzeView.SeriesIndexTempIntAdditional].Points = data.TemperatureInternalAdditional;
+                series[AnalyzeView.SeriesIndexTempExtAdditional].Points = data.TemperatureExternalAdditional;
+                series[AnalyzeView.SeriesIndexTempIntThird].Points = data.TemperatureInternalThird;
+                series[AnalyzeView.SeriesIndexTempExtThird].Points = data.TemperatureExternalThird;
 
                 // The imported readings exist only in the first block; the second and third
                 // loggers have no imported line.
-                series[2].Points = data.TemperatureImported;
+                series[AnalyzeView.SeriesIndexTempImp].Points = data.TemperatureImported;
 
-                series[6].Points = data.DewPointInternal;
-                series[7].Points = data.DewPointExternal;
-                series[16].Points = data.DewPointInternalAdditional;
-                series[17].Points = data.DewPointExternalAdditional;
-                series[26].Points = data.DewPointInternalThird;
-                series[27].Points = data.DewPointExternalThird;
+                series[AnalyzeView.SeriesIndexDewPointInt].Points = data.DewPointInternal;
+                series[AnalyzeView.SeriesIndexDewPointExt].Points = data.DewPointExternal;
+                series[AnalyzeView.SeriesIndexDewPointIntAdditional].Points = data.DewPointInternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointExtAdditional].Points = data.DewPointExternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointIntThird].Points = data.DewPointInternalThird;
+                series[AnalyzeView.SeriesIndexDewPointExtThird].Points = data.DewPointExternalThird;
 
                 // Humidity is set last through the shared method so this path and the mode change
                 // path fill the same indices.
@@ -232,77 +232,77 @@ namespace Cyviria.MostraLog.View
         {
             if (data != null)
             {
-                series[0].LineStyle.Color = data.ChartSeriesColorTemperatureInternal;
-                series[0].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternal;
-                series[1].LineStyle.Color = data.ChartSeriesColorTemperatureExternal;
-                series[1].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternal;
-                series[2].LineStyle.Color = data.ChartSeriesColorTemperatureImported;
-                series[2].PointStyle.Color1 = data.ChartSeriesColorTemperatureImported;
+                series[AnalyzeView.SeriesIndexTempInt].LineStyle.Color = data.ChartSeriesColorTemperatureInternal;
+                series[AnalyzeView.SeriesIndexTempInt].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternal;
+                series[AnalyzeView.SeriesIndexTempExt].LineStyle.Color = data.ChartSeriesColorTemperatureExternal;
+                series[AnalyzeView.SeriesIndexTempExt].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternal;
+                series[AnalyzeView.SeriesIndexTempImp].LineStyle.Color = data.ChartSeriesColorTemperatureImported;
+                series[AnalyzeView.SeriesIndexTempImp].PointStyle.Color1 = data.ChartSeriesColorTemperatureImported;
 
-                series[3].LineStyle.Color = data.ChartSeriesColorHumidityInternal;
-                series[3].PointStyle.Color1 = data.ChartSeriesColorHumidityInternal;
-                series[4].LineStyle.Color = data.ChartSeriesColorHumidityExternal;
-                series[4].PointStyle.Color1 = data.ChartSeriesColorHumidityExternal;
-                series[5].LineStyle.Color = data.ChartSeriesColorHumidityImported;
-                series[5].PointStyle.Color1 = data.ChartSeriesColorHumidityImported;
+                series[AnalyzeView.SeriesIndexHumInt].LineStyle.Color = data.ChartSeriesColorHumidityInternal;
+                series[AnalyzeView.SeriesIndexHumInt].PointStyle.Color1 = data.ChartSeriesColorHumidityInternal;
+                series[AnalyzeView.SeriesIndexHumExt].LineStyle.Color = data.ChartSeriesColorHumidityExternal;
+                series[AnalyzeView.SeriesIndexHumExt].PointStyle.Color1 = data.ChartSeriesColorHumidityExternal;
+                series[AnalyzeView.SeriesIndexHumImp].LineStyle.Color = data.ChartSeriesColorHumidityImported;
+                series[AnalyzeView.SeriesIndexHumImp].PointStyle.Color1 = data.ChartSeriesColorHumidityImported;
 
-                series[6].LineStyle.Color = data.ChartSeriesColorDewPointInternal;
-                series[6].PointStyle.Color1 = data.ChartSeriesColorDewPointInternal;
-                series[7].LineStyle.Color = data.ChartSeriesColorDewPointExternal;
-                series[7].PointStyle.Color1 = data.ChartSeriesColorDewPointExternal;
+                series[AnalyzeView.SeriesIndexDewPointInt].LineStyle.Color = data.ChartSeriesColorDewPointInternal;
+                series[AnalyzeView.SeriesIndexDewPointInt].PointStyle.Color1 = data.ChartSeriesColorDewPointInternal;
+                series[AnalyzeView.SeriesIndexDewPointExt].LineStyle.Color = data.ChartSeriesColorDewPointExternal;
+                series[AnalyzeView.SeriesIndexDewPointExt].PointStyle.Color1 = data.ChartSeriesColorDewPointExternal;
 
-                series[8].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlert;
-                series[8].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlert;
-                series[9].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlert;
-                series[9].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlert;
-                series[10].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlert;
-                series[10].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlert;
-                series[11].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlert;
-                series[11].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlert;
+                series[AnalyzeView.AlertSeriesTemperatureMax].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlert;
+                series[AnalyzeView.AlertSeriesTemperatureMax].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlert;
+                series[AnalyzeView.AlertSeriesTemperatureMin].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlert;
+                series[AnalyzeView.AlertSeriesTemperatureMin].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlert;
+                series[AnalyzeView.AlertSeriesHumidityMax].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlert;
+                series[AnalyzeView.AlertSeriesHumidityMax].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlert;
+                series[AnalyzeView.AlertSeriesHumidityMin].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlert;
+                series[AnalyzeView.AlertSeriesHumidityMin].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlert;
 
-                series[12].LineStyle.Color = data.ChartSeriesColorTemperatureInternalAdditional;
-                series[12].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternalAdditional;
-                series[13].LineStyle.Color = data.ChartSeriesColorTemperatureExternalAdditional;
-                series[13].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternalAdditional;
-                series[14].LineStyle.Color = data.ChartSeriesColorHumidityInternalAdditional;
-                series[14].PointStyle.Color1 = data.ChartSeriesColorHumidityInternalAdditional;
-                series[15].LineStyle.Color = data.ChartSeriesColorHumidityExternalAdditional;
-                series[15].PointStyle.Color1 = data.ChartSeriesColorHumidityExternalAdditional;
-                series[16].LineStyle.Color = data.ChartSeriesColorDewPointInternalAdditional;
-                series[16].PointStyle.Color1 = data.ChartSeriesColorDewPointInternalAdditional;
-                series[17].LineStyle.Color = data.ChartSeriesColorDewPointExternalAdditional;
-                series[17].PointStyle.Color1 = data.ChartSeriesColorDewPointExternalAdditional;
+                series[AnalyzeView.SeriesIndexTempIntAdditional].LineStyle.Color = data.ChartSeriesColorTemperatureInternalAdditional;
+                series[AnalyzeView.SeriesIndexTempIntAdditional].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternalAdditional;
+                series[AnalyzeView.SeriesIndexTempExtAdditional].LineStyle.Color = data.ChartSeriesColorTemperatureExternalAdditional;
+                series[AnalyzeView.SeriesIndexTempExtAdditional].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternalAdditional;
+                series[AnalyzeView.SeriesIndexHumIntAdditional].LineStyle.Color = data.ChartSeriesColorHumidityInternalAdditional;
+                series[AnalyzeView.SeriesIndexHumIntAdditional].PointStyle.Color1 = data.ChartSeriesColorHumidityInternalAdditional;
+                series[AnalyzeView.SeriesIndexHumExtAdditional].LineStyle.Color = data.ChartSeriesColorHumidityExternalAdditional;
+                series[AnalyzeView.SeriesIndexHumExtAdditional].PointStyle.Color1 = data.ChartSeriesColorHumidityExternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointIntAdditional].LineStyle.Color = data.ChartSeriesColorDewPointInternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointIntAdditional].PointStyle.Color1 = data.ChartSeriesColorDewPointInternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointExtAdditional].LineStyle.Color = data.ChartSeriesColorDewPointExternalAdditional;
+                series[AnalyzeView.SeriesIndexDewPointExtAdditional].PointStyle.Color1 = data.ChartSeriesColorDewPointExternalAdditional;
 
-                series[18].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
-                series[18].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
-                series[19].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
-                series[19].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
-                series[20].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertAdditional;
-                series[20].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertAdditional;
-                series[21].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertAdditional;
-                series[21].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMaxAdditional].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMaxAdditional].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMinAdditional].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesTemperatureMinAdditional].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesHumidityMaxAdditional].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesHumidityMaxAdditional].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesHumidityMinAdditional].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertAdditional;
+                series[AnalyzeView.AlertSeriesHumidityMinAdditional].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertAdditional;
 
-                series[22].LineStyle.Color = data.ChartSeriesColorTemperatureInternalThird;
-                series[22].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternalThird;
-                series[23].LineStyle.Color = data.ChartSeriesColorTemperatureExternalThird;
-                series[23].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternalThird;
-                series[24].LineStyle.Color = data.ChartSeriesColorHumidityInternalThird;
-                series[24].PointStyle.Color1 = data.ChartSeriesColorHumidityInternalThird;
-                series[25].LineStyle.Color = data.ChartSeriesColorHumidityExternalThird;
-                series[25].PointStyle.Color1 = data.ChartSeriesColorHumidityExternalThird;
-                series[26].LineStyle.Color = data.ChartSeriesColorDewPointInternalThird;
-                series[26].PointStyle.Color1 = data.ChartSeriesColorDewPointInternalThird;
-                series[27].LineStyle.Color = data.ChartSeriesColorDewPointExternalThird;
-                series[27].PointStyle.Color1 = data.ChartSeriesColorDewPointExternalThird;
+                series[AnalyzeView.SeriesIndexTempIntThird].LineStyle.Color = data.ChartSeriesColorTemperatureInternalThird;
+                series[AnalyzeView.SeriesIndexTempIntThird].PointStyle.Color1 = data.ChartSeriesColorTemperatureInternalThird;
+                series[AnalyzeView.SeriesIndexTempExtThird].LineStyle.Color = data.ChartSeriesColorTemperatureExternalThird;
+                series[AnalyzeView.SeriesIndexTempExtThird].PointStyle.Color1 = data.ChartSeriesColorTemperatureExternalThird;
+                series[AnalyzeView.SeriesIndexHumIntThird].LineStyle.Color = data.ChartSeriesColorHumidityInternalThird;
+                series[AnalyzeView.SeriesIndexHumIntThird].PointStyle.Color1 = data.ChartSeriesColorHumidityInternalThird;
+                series[AnalyzeView.SeriesIndexHumExtThird].LineStyle.Color = data.ChartSeriesColorHumidityExternalThird;
+                series[AnalyzeView.SeriesIndexHumExtThird].PointStyle.Color1 = data.ChartSeriesColorHumidityExternalThird;
+                series[AnalyzeView.SeriesIndexDewPointIntThird].LineStyle.Color = data.ChartSeriesColorDewPointInternalThird;
+                series[AnalyzeView.SeriesIndexDewPointIntThird].PointStyle.Color1 = data.ChartSeriesColorDewPointInternalThird;
+                series[AnalyzeView.SeriesIndexDewPointExtThird].LineStyle.Color = data.ChartSeriesColorDewPointExternalThird;
+                series[AnalyzeView.SeriesIndexDewPointExtThird].PointStyle.Color1 = data.ChartSeriesColorDewPointExternalThird;
 
-                series[28].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertThird;
-                series[28].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertThird;
-                series[29].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertThird;
-                series[29].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertThird;
-                series[30].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertThird;
-                series[30].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertThird;
-                series[31].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertThird;
-                series[31].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesTemperatureMaxThird].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesTemperatureMaxThird].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesTemperatureMinThird].LineStyle.Color = data.ChartSeriesColorTemperatureThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesTemperatureMinThird].PointStyle.Color1 = data.ChartSeriesColorTemperatureThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesHumidityMaxThird].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesHumidityMaxThird].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesHumidityMinThird].LineStyle.Color = data.ChartSeriesColorHumidityThresholdAlertThird;
+                series[AnalyzeView.AlertSeriesHumidityMinThird].PointStyle.Color1 = data.ChartSeriesColorHumidityThresholdAlertThird;
             }
         }
         
@@ -314,25 +314,25 @@ namespace Cyviria.MostraLog.View
         {
             if (absoluteHumidityMode)
             {
-                series[3].Points = data.HumidityAbsoluteInternal;
-                series[4].Points = data.HumidityAbsoluteExternal;
-                series[14].Points = data.HumidityAbsoluteInternalAdditional;
-                series[15].Points = data.HumidityAbsoluteExternalAdditional;
-                series[24].Points = data.HumidityAbsoluteInternalThird;
-                series[25].Points = data.HumidityAbsoluteExternalThird;
+                series[AnalyzeView.SeriesIndexHumInt].Points = data.HumidityAbsoluteInternal;
+                series[AnalyzeView.SeriesIndexHumExt].Points = data.HumidityAbsoluteExternal;
+                series[AnalyzeView.SeriesIndexHumIntAdditional].Points = data.HumidityAbsoluteInternalAdditional;
+                series[AnalyzeView.SeriesIndexHumExtAdditional].Points = data.HumidityAbsoluteExternalAdditional;
+                series[AnalyzeView.SeriesIndexHumIntThird].Points = data.HumidityAbsoluteInternalThird;
+                series[AnalyzeView.SeriesIndexHumExtThird].Points = data.HumidityAbsoluteExternalThird;
 
-                series[5].Points = data.HumidityAbsoluteImported;
+                series[AnalyzeView.SeriesIndexHumImp].Points = data.HumidityAbsoluteImported;
             }
             else
             {
-                series[3].Points = data.HumidityRelativeInternal;
-                series[4].Points = data.HumidityRelativeExternal;
-                series[14].Points = data.HumidityRelativeInternalAdditional;
-                series[15].Points = data.HumidityRelativeExternalAdditional;
-                series[24].Points = data.HumidityRelativeInternalThird;
-                series[25].Points = data.HumidityRelativeExternalThird;
+                series[AnalyzeView.SeriesIndexHumInt].Points = data.HumidityRelativeInternal;
+                series[AnalyzeView.SeriesIndexHumExt].Points = data.HumidityRelativeExternal;
+                series[AnalyzeView.SeriesIndexHumIntAdditional].Points = data.HumidityRelativeInternalAdditional;
+                series[AnalyzeView.SeriesIndexHumExtAdditional].Points = data.HumidityRelativeExternalAdditional;
+                series[AnalyzeView.SeriesIndexHumIntThird].Points = data.HumidityRelativeInternalThird;
+                series[AnalyzeView.SeriesIndexHumExtThird].Points = data.HumidityRelativeExternalThird;
 
-                series[5].Points = data.HumidityRelativeImported;
+                series[AnalyzeView.SeriesIndexHumImp].Points = data.HumidityRelativeImported;
             }
         }
     }

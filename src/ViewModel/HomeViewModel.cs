@@ -266,7 +266,7 @@ namespace Cyviria.MostraLog.ViewModel
 		{
 			var fileNames = UserInteractionService.Instance.ShowOpenFilesDialog(
 				Localization.GetValue("stringSelectFilesToImport"),
-				Localization.GetValue("stringMostraLogFiles") + "|*.txt");
+				Localization.GetValue("stringMostraLogFiles") + "|*" + MostraLogDataSet.DataFileExtension);
 			if (fileNames != null)
 			{
 				// show a progress dialog that prevents closing while importing

@@ -417,7 +417,7 @@ namespace Cyviria.MostraLog.ViewModel
         /// </summary>
         private async Task Open()
         {
-            string result = UserInteractionService.Instance.ShowOpenFileDialog(Localization.GetValue("stringSelectFile"), Localization.GetValue("stringWorkspaceFile") + "|*.mlw");
+            string result = UserInteractionService.Instance.ShowOpenFileDialog(Localization.GetValue("stringSelectFile"), Localization.GetValue("stringWorkspaceFile") + Workspace.FileExtensionFilter);
             _ = await OpenProject(result);
         }
 
@@ -432,7 +432,7 @@ namespace Cyviria.MostraLog.ViewModel
             // views created from saved settings can tell the two cases apart.
             AnalyzeView.Initializing = true;
 
-            if (!string.IsNullOrEmpty(filename) && Path.GetExtension(filename) == ".mlw")
+            if (!string.IsNullOrEmpty(filename) && Path.GetExtension(filename) == Workspace.FileExtension)
             {
                 // A path already held by an open workspace is refused with a message rather than
                 // opened twice. The comparison is an exact, case-sensitive string match.

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Cyviria.MostraLog.Model;
 using Prism.Commands;
 using Prism.Mvvm;
 
@@ -74,7 +75,7 @@ namespace Cyviria.MostraLog.ViewModel
                 foreach (string file in Directory.GetFiles(directory))
                 {
                     // Case-sensitive match: a file ending in ".TXT" is skipped.
-                    if (Path.GetExtension(file).CompareTo(".txt") == 0)
+                    if (Path.GetExtension(file).CompareTo(MostraLogDataSet.DataFileExtension) == 0)
                     {
                         var fm = new DataFileViewModel(file);
                         folder.Files.Add(fm);
@@ -163,7 +164,7 @@ namespace Cyviria.MostraLog.ViewModel
                 this.uiDispatcher.Invoke(() => folders.Add(vm));
             }
 
-            if (Path.GetExtension(fullPath).CompareTo(".txt") == 0)
+            if (Path.GetExtension(fullPath).CompareTo(MostraLogDataSet.DataFileExtension) == 0)
             {
                 var fmv = new DataFileViewModel(fullPath);
                 // Added synchronously, like the folder above, so a delete that follows finds it.

@@ -319,9 +319,9 @@ namespace Cyviria.MostraLog.ViewModel
         private void LoadConfiguration(DeviceConfiguration config)
         {
             this.RecordingInterval = config.RecordingInterval;
-            // Both -1 and Int32.MaxValue mean IR is off; in that case the editor falls back to an
+            // Both Off and IrOff mean IR is off; in that case the editor falls back to an
             // interval of 1.
-            if(config.IrSampleInterval != -1 && config.IrSampleInterval != Int32.MaxValue)
+            if(config.IrSampleInterval != DeviceConfiguration.Off && config.IrSampleInterval != DeviceConfiguration.IrOff)
             {
                 this.IsIrActive = true;
                 this.IrSampleInterval = config.IrSampleInterval;
@@ -401,8 +401,8 @@ namespace Cyviria.MostraLog.ViewModel
             }
             else
             {
-                // Disabled IR is always written as Int32.MaxValue, never as -1.
-                this.config.IrSampleInterval = Int32.MaxValue;
+                // Disabled IR is always written as IrOff, never as Off.
+                this.config.IrSampleInterval = DeviceConfiguration.IrOff;
             }
             this.config.LcdContrast = this.LcdContrast * -1;
             this.config.TemperatureUnit = this.TemperatureUnit;

@@ -631,7 +631,7 @@ namespace Cyviria.MostraLog.ViewModel
         /// </summary>
         public async Task SaveAsync()
         {
-            var fileName = this.workspace.SourceFile ?? UserInteractionService.Instance.ShowSaveFileDialog(Localization.GetValue("stringSelectSaveFile"), Localization.GetValue("stringWorkspaceFile") + "|*.mlw");
+            var fileName = this.workspace.SourceFile ?? UserInteractionService.Instance.ShowSaveFileDialog(Localization.GetValue("stringSelectSaveFile"), Localization.GetValue("stringWorkspaceFile") + Workspace.FileExtensionFilter);
             if (!string.IsNullOrEmpty(fileName))
             {
                 var success = await this.workspace.SaveAsync(fileName).ConfigureAwait(false);
@@ -1011,10 +1011,10 @@ namespace Cyviria.MostraLog.ViewModel
         private async Task ChartSettings(LightningChartUltimate chart)
         {
             // Y axis 0 is temperature and Y axis 1 is humidity, as the branches below assume.
-            temperatureMinimum = Math.Round(chart.ViewXY.YAxes[0].Minimum);
-            temperatureMaximum = Math.Round(chart.ViewXY.YAxes[0].Maximum);
-            humidityMinimum = Math.Round(chart.ViewXY.YAxes[1].Minimum);
-            humidityMaximum = Math.Round(chart.ViewXY.YAxes[1].Maximum);
+            temperatureMinimum = Math.Round(chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum);
+            temperatureMaximum = Math.Round(chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum);
+            humidityMinimum = Math.Round(chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum);
+            humidityMaximum = Math.Round(chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum);
             // The X axis is measured in seconds from AnalyzeView.Origin. For example, a minimum of
             // 3600 means Origin plus one hour.
             AnalyzeView.MinimumDate = AnalyzeView.Origin.AddSeconds((chart.ViewXY.XAxes[0].Minimum));
@@ -1028,34 +1028,34 @@ namespace Cyviria.MostraLog.ViewModel
             var previousMinHumidity = humidityMinimum;
             var previousMaxHumidity = humidityMaximum;
 
-            WindowChartConfigurationViewModel viewModel = new WindowChartConfigurationViewModel(temperatureMinimum, temperatureMaximum, humidityMinimum, humidityMaximum, AnalyzeView.MinimumDate, AnalyzeView.MaximumDate, 0, 1, chart);
+            WindowChartConfigurationViewModel viewModel = new WindowChartConfigurationViewModel(temperatureMinimum, temperatureMaximum, humidityMinimum, humidityMaximum, AnalyzeView.MinimumDate, AnalyzeView.MaximumDate, AnalyzeView.AxisIndexTemperature, AnalyzeView.AxisIndexHumidity, chart);
 
             if (UserInteractionService.Instance.ShowModalDialog(typeof(WindowChartConfiguration), viewModel))
             {
                 // A "%" unit title on the humidity axis means relative humidity. Any other title
                 // is treated as absolute humidity.
-                if (((TitleBase)chart.ViewXY.YAxes[1].Units).Text == "%")
+                if (((TitleBase)chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Units).Text == "%")
                 {
                     // The dialog changes the chart axes directly, so their values are read back
                     // here and clamped. For example, a minimum below the scroll minimum becomes
                     // the scroll minimum.
-                    if (chart.ViewXY.YAxes[1].Minimum < AnalyzeView.MinimumScrollRelativeHumidity)
+                    if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum < AnalyzeView.MinimumScrollRelativeHumidity)
                     {
-                        chart.ViewXY.YAxes[1].Minimum = AnalyzeView.MinimumScrollRelativeHumidity;
-                        AnalyzeView.MinimumRelativeHumidity = chart.ViewXY.YAxes[1].Minimum;
+                        chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum = AnalyzeView.MinimumScrollRelativeHumidity;
+                        AnalyzeView.MinimumRelativeHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum;
                     }
                     else
                     {
-                        AnalyzeView.MinimumRelativeHumidity = chart.ViewXY.YAxes[1].Minimum;
+                        AnalyzeView.MinimumRelativeHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum;
                     }
-                    if (chart.ViewXY.YAxes[1].Maximum > AnalyzeView.MaximumScrollRelativeHumidity)
+                    if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum > AnalyzeView.MaximumScrollRelativeHumidity)
                     {
-                        chart.ViewXY.YAxes[1].Maximum = AnalyzeView.MaximumScrollRelativeHumidity;
-                        AnalyzeView.MaximumRelativeHumidity = chart.ViewXY.YAxes[1].Maximum;
+                        chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum = AnalyzeView.MaximumScrollRelativeHumidity;
+                        AnalyzeView.MaximumRelativeHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum;
                     }
                     else
                     {
-                        AnalyzeView.MaximumRelativeHumidity = chart.ViewXY.YAxes[1].Maximum;
+                        AnalyzeView.MaximumRelativeHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum;
                     }
                     humidityMinimum = Math.Round(AnalyzeView.MinimumRelativeHumidity);
                     humidityMaximum = Math.Round(AnalyzeView.MaximumRelativeHumidity);
@@ -1065,23 +1065,23 @@ namespace Cyviria.MostraLog.ViewModel
                 }
                 else
                 {
-                    if (chart.ViewXY.YAxes[1].Minimum < AnalyzeView.MinimumScrollAbsoluteHumidity)
+                    if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum < AnalyzeView.MinimumScrollAbsoluteHumidity)
                     {
-                        chart.ViewXY.YAxes[1].Minimum = AnalyzeView.MinimumScrollAbsoluteHumidity;
-                        AnalyzeView.MinimumAbsoluteHumidity = chart.ViewXY.YAxes[1].Minimum;
+                        chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum = AnalyzeView.MinimumScrollAbsoluteHumidity;
+                        AnalyzeView.MinimumAbsoluteHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum;
                     }
                     else
                     {
-                        AnalyzeView.MinimumAbsoluteHumidity = chart.ViewXY.YAxes[1].Minimum;
+                        AnalyzeView.MinimumAbsoluteHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Minimum;
                     }
-                    if (chart.ViewXY.YAxes[1].Maximum > AnalyzeView.MaximumScrollAbsoluteHumidity)
+                    if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum > AnalyzeView.MaximumScrollAbsoluteHumidity)
                     {
-                        chart.ViewXY.YAxes[1].Maximum = AnalyzeView.MaximumScrollAbsoluteHumidity;
-                        AnalyzeView.MaximumAbsoluteHumidity = chart.ViewXY.YAxes[1].Maximum;
+                        chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum = AnalyzeView.MaximumScrollAbsoluteHumidity;
+                        AnalyzeView.MaximumAbsoluteHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum;
                     }
                     else
                     {
-                        AnalyzeView.MaximumAbsoluteHumidity = chart.ViewXY.YAxes[1].Maximum;
+                        AnalyzeView.MaximumAbsoluteHumidity = chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum;
                     }
                     humidityMinimum = Math.Round(AnalyzeView.MinimumAbsoluteHumidity);
                     humidityMaximum = Math.Round(AnalyzeView.MaximumAbsoluteHumidity);
@@ -1098,23 +1098,23 @@ namespace Cyviria.MostraLog.ViewModel
                 {
                     case TemperatureUnit.Celsius:
 
-                        if (chart.ViewXY.YAxes[0].Minimum < AnalyzeView.MinimumScrollTemperatureCelsius)
+                        if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum < AnalyzeView.MinimumScrollTemperatureCelsius)
                         {
-                            chart.ViewXY.YAxes[0].Minimum = AnalyzeView.MinimumScrollTemperatureCelsius;
-                            AnalyzeView.MinimumTemperatureCelsius = chart.ViewXY.YAxes[0].Minimum;
+                            chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum = AnalyzeView.MinimumScrollTemperatureCelsius;
+                            AnalyzeView.MinimumTemperatureCelsius = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum;
                         }
                         else
                         {
-                            AnalyzeView.MinimumTemperatureCelsius = chart.ViewXY.YAxes[0].Minimum;
+                            AnalyzeView.MinimumTemperatureCelsius = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum;
                         }
-                        if (chart.ViewXY.YAxes[0].Maximum > AnalyzeView.MaximumScrollTemperatureCelsius)
+                        if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum > AnalyzeView.MaximumScrollTemperatureCelsius)
                         {
-                            chart.ViewXY.YAxes[0].Maximum = AnalyzeView.MaximumScrollTemperatureCelsius;
-                            AnalyzeView.MaximumTemperatureCelsius = chart.ViewXY.YAxes[0].Maximum;
+                            chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum = AnalyzeView.MaximumScrollTemperatureCelsius;
+                            AnalyzeView.MaximumTemperatureCelsius = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum;
                         }
                         else
                         {
-                            AnalyzeView.MaximumTemperatureCelsius = chart.ViewXY.YAxes[0].Maximum;
+                            AnalyzeView.MaximumTemperatureCelsius = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum;
                         }
                         temperatureMinimum = Math.Round(AnalyzeView.MinimumTemperatureCelsius);
                         temperatureMaximum = Math.Round(AnalyzeView.MaximumTemperatureCelsius);
@@ -1123,23 +1123,23 @@ namespace Cyviria.MostraLog.ViewModel
                         workspace.Settings.TemperatureMaxAxisValueCel = AnalyzeView.MaximumTemperatureCelsius;
                         break;
                     case TemperatureUnit.Fahrenheit:
-                        if (chart.ViewXY.YAxes[0].Minimum < AnalyzeView.MinimumScrollTemperatureFahrenheit)
+                        if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum < AnalyzeView.MinimumScrollTemperatureFahrenheit)
                         {
-                            chart.ViewXY.YAxes[0].Minimum = AnalyzeView.MinimumScrollTemperatureFahrenheit;
-                            AnalyzeView.MinimumTemperatureFahrenheit = chart.ViewXY.YAxes[0].Minimum;
+                            chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum = AnalyzeView.MinimumScrollTemperatureFahrenheit;
+                            AnalyzeView.MinimumTemperatureFahrenheit = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum;
                         }
                         else
                         {
-                            AnalyzeView.MinimumTemperatureFahrenheit = chart.ViewXY.YAxes[0].Minimum;
+                            AnalyzeView.MinimumTemperatureFahrenheit = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Minimum;
                         }
-                        if (chart.ViewXY.YAxes[0].Maximum > AnalyzeView.MaximumScrollTemperatureFahrenheit)
+                        if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum > AnalyzeView.MaximumScrollTemperatureFahrenheit)
                         {
-                            chart.ViewXY.YAxes[0].Maximum = AnalyzeView.MaximumScrollTemperatureFahrenheit;
-                            AnalyzeView.MaximumTemperatureFahrenheit = chart.ViewXY.YAxes[0].Maximum;
+                            chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum = AnalyzeView.MaximumScrollTemperatureFahrenheit;
+                            AnalyzeView.MaximumTemperatureFahrenheit = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum;
                         }
                         else
                         {
-                            AnalyzeView.MaximumTemperatureFahrenheit = chart.ViewXY.YAxes[0].Maximum;
+                            AnalyzeView.MaximumTemperatureFahrenheit = chart.ViewXY.YAxes[AnalyzeView.AxisIndexTemperature].Maximum;
                         }
                         temperatureMinimum = Math.Round(AnalyzeView.MinimumTemperatureFahrenheit);
                         temperatureMaximum = Math.Round(AnalyzeView.MaximumTemperatureFahrenheit);
