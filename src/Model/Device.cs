@@ -360,12 +360,12 @@ namespace Cyviria.MostraLog.Model
 				BatteryState = state.BatteryState;
 				// An invalid date from the device makes this constructor throw.
 				Clock = new DateTime(
-					(int)state.Clock.Year,
-					(int)state.Clock.Month,
-					(int)state.Clock.Day,
-					(int)state.Clock.Hour,
-					(int)state.Clock.Minutes,
-					(int)state.Clock.Seconds,
+					state.Clock.Year,
+					state.Clock.Month,
+					state.Clock.Day,
+					state.Clock.Hour,
+					state.Clock.Minutes,
+					state.Clock.Seconds,
 					DateTimeKind.Utc).ToLocalTime();
 			}
 		}

@@ -237,7 +237,6 @@ namespace Cyviria.MostraLog.Model
 
                 if (baseObject != null)
                 {
-                    var mediaType = baseObject.Properties["MediaType"].Value?.ToString();
                     if ((string)baseObject.Properties["InterfaceType"].Value == "USB")
                     {
                         return (string) baseObject.Properties["PNPDeviceID"].Value;

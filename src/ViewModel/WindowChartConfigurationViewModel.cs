@@ -209,7 +209,7 @@ namespace Cyviria.MostraLog.ViewModel
         {
             double rangeMin = 0;
             double rangeMax = 0;
-            switch ((TemperatureUnit) (chart.Tag is TemperatureUnit ? (TemperatureUnit) chart.Tag : TemperatureUnit.Celsius))
+            switch (chart.Tag is TemperatureUnit ? (TemperatureUnit) chart.Tag : TemperatureUnit.Celsius)
             {
                 case TemperatureUnit.Celsius:
                     rangeMin = TempMinC;

@@ -332,7 +332,7 @@ namespace Cyviria.MostraLog.ViewModel
                 this.IrSampleInterval = 1;
             }
             // Contrast is stored negated on the device, and StoreConfig negates it again.
-            this.LcdContrast = Convert.ToInt32(config.LcdContrast) * -1;
+            this.LcdContrast = config.LcdContrast * -1;
             // The unit is set before the limits so they are checked against the range for that
             // unit.
             this.TemperatureUnit = config.TemperatureUnit;

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Arction.Wpf.SemibindableCharting;
-using Arction.Wpf.SemibindableCharting.Titles;
 using Cyviria.MostraLog.Model;
 using Cyviria.MostraLog.Services;
 using Cyviria.MostraLog.View;
@@ -714,8 +713,7 @@ namespace Cyviria.MostraLog.ViewModel
             TableData = tmp;
 
             // The final flag is the one PrepareChartData passes, so a saved date range is kept.
-            var chartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, workspace.DataSets, !workspace.Settings.DateRangeIsSet).ConfigureAwait(false);
-            ChartData = chartData;
+            ChartData = await ChartDataContainer.FromDataRecords(sortedMostraLogRecordsSelectionOne, sortedMostraLogRecordsSelectionTwo, sortedMostraLogRecordsSelectionThree, sortedExternalRecords, workspace.DataSets, !workspace.Settings.DateRangeIsSet).ConfigureAwait(false);
         }
 
         #endregion
@@ -1017,8 +1015,8 @@ namespace Cyviria.MostraLog.ViewModel
             humidityMaximum = Math.Round(chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Maximum);
             // The X axis is measured in seconds from AnalyzeView.Origin. For example, a minimum of
             // 3600 means Origin plus one hour.
-            AnalyzeView.MinimumDate = AnalyzeView.Origin.AddSeconds((chart.ViewXY.XAxes[0].Minimum));
-            AnalyzeView.MaximumDate = AnalyzeView.Origin.AddSeconds((chart.ViewXY.XAxes[0].Maximum));
+            AnalyzeView.MinimumDate = AnalyzeView.Origin.AddSeconds(chart.ViewXY.XAxes[0].Minimum);
+            AnalyzeView.MaximumDate = AnalyzeView.Origin.AddSeconds(chart.ViewXY.XAxes[0].Maximum);
 
             // These copies are not read again.
             var minimumDateBackup = AnalyzeView.MinimumDate;
@@ -1034,7 +1032,7 @@ namespace Cyviria.MostraLog.ViewModel
             {
                 // A "%" unit title on the humidity axis means relative humidity. Any other title
                 // is treated as absolute humidity.
-                if (((TitleBase)chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Units).Text == "%")
+                if (chart.ViewXY.YAxes[AnalyzeView.AxisIndexHumidity].Units.Text == "%")
                 {
                     // The dialog changes the chart axes directly, so their values are read back
                     // here and clamped. For example, a minimum below the scroll minimum becomes
@@ -1092,7 +1090,7 @@ namespace Cyviria.MostraLog.ViewModel
 
                 // The chart's Tag holds the active temperature unit. With no unit in the Tag,
                 // Celsius is assumed.
-                var temperatureUnit = (TemperatureUnit)((chart.Tag is TemperatureUnit temperatureUnitTag) ? temperatureUnitTag : TemperatureUnit.Celsius);
+                var temperatureUnit = chart.Tag is TemperatureUnit temperatureUnitTag ? temperatureUnitTag : TemperatureUnit.Celsius;
 
                 switch (temperatureUnit)
                 {
@@ -1153,8 +1151,8 @@ namespace Cyviria.MostraLog.ViewModel
      
                 // The date range is read again after the dialog and is always saved as set, even
                 // if the user did not change it.
-                AnalyzeView.MinimumDate = AnalyzeView.Origin.AddSeconds((chart.ViewXY.XAxes[0].Minimum));
-                AnalyzeView.MaximumDate = AnalyzeView.Origin.AddSeconds((chart.ViewXY.XAxes[0].Maximum));
+                AnalyzeView.MinimumDate = AnalyzeView.Origin.AddSeconds(chart.ViewXY.XAxes[0].Minimum);
+                AnalyzeView.MaximumDate = AnalyzeView.Origin.AddSeconds(chart.ViewXY.XAxes[0].Maximum);
 
                 workspace.Settings.DateRangeIsSet = true;
                 workspace.Settings.DateMinAxisValue = AnalyzeView.MinimumDate;
