@@ -20,7 +20,7 @@ namespace Cyviria.MostraLog.Model
         private static readonly Int32 DataFieldsCount = 19;
         private static readonly Int32 DateField = 0;
         private static readonly Int32 TimeField = 1;
-        private static readonly Int32 TempUnit = 2;
+        private static readonly Int32 TempUnitField = 2;
         private static readonly Int32 HumIntField = 3;
         private static readonly Int32 TempIntField = 4;
         private static readonly Int32 HumExtField = 9;
@@ -51,7 +51,7 @@ namespace Cyviria.MostraLog.Model
                 // Date and time use the pattern dd.MM.yyyy HH:mm:ss in the invariant culture.
                 var timestamp = DateTime.ParseExact(fields[DateField] + " " + fields[TimeField], "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 var record = new MostraLogDataRecord(timestamp);
-                var tempUnits = ParseUnits(fields[TempUnit]);
+                var tempUnits = ParseUnits(fields[TempUnitField]);
                 var hum_int = record.ParseValue(fields[HumIntField]).Value;
                 var temp_int = record.ParseValue(fields[TempIntField]).Value;
                 var hum_ext = record.ParseValue(fields[HumExtField]);

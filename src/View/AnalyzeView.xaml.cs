@@ -144,7 +144,7 @@ namespace Cyviria.MostraLog.View
             // Hook up zooming features
             charting.ViewXY.ZoomPanOptions.AxisMouseWheelAction = AxisMouseWheelAction.Zoom;
             // A wheel zoom is followed by UpdateViewData so the stored ranges follow the new view.
-            charting.MouseWheel += ViewXY_MouseWheel;
+            charting.MouseWheel += Charting_MouseWheel;
             charting.ViewXY.ZoomPanOptions.ViewFitYMarginPixels = AutoZoomYMargin;
             charting.ViewXY.XAxes[0].ValueType = AxisValueType.DateTime;
 
@@ -396,7 +396,7 @@ namespace Cyviria.MostraLog.View
         {
             charting.ViewXY.ZoomToFit();
 
-            comboBox1.SelectedIndex = 0;
+            comboBoxDevices.SelectedIndex = 0;
             Initializing = false;
         }
 
@@ -514,7 +514,7 @@ namespace Cyviria.MostraLog.View
             UpdateViewData();
         }
 
-        void ViewXY_MouseWheel(object sender, MouseWheelEventArgs e)
+        void Charting_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             UpdateViewData();
         }

@@ -21,26 +21,26 @@ namespace Cyviria.MostraLog.View
     {
         public ChartDataContainer ChartData
         {
-            get { return (ChartDataContainer)GetValue(DataSetsProperty); }
-            set { SetValue(DataSetsProperty, value); }
+            get { return (ChartDataContainer)GetValue(ChartDataProperty); }
+            set { SetValue(ChartDataProperty, value); }
         }
         public WorkspaceSettings ChartDataSettings
         {
-            get { return (WorkspaceSettings)GetValue(DataSetsSettingsProperty); }
-            set { SetValue(DataSetsSettingsProperty, value); }
+            get { return (WorkspaceSettings)GetValue(ChartDataSettingsProperty); }
+            set { SetValue(ChartDataSettingsProperty, value); }
         }
         public bool IsAbsoluteHumidityModeActive
         {
             get { return (bool)GetValue(IsAbsoluteHumidityModeActiveProperty); }
             set { SetValue(IsAbsoluteHumidityModeActiveProperty, value); }
         }
-        public static readonly DependencyProperty DataSetsProperty =
+        public static readonly DependencyProperty ChartDataProperty =
             DependencyProperty.Register("ChartData",
                                         typeof(ChartDataContainer),
                                         typeof(DataSeriesSyncBehavior),
                                         new PropertyMetadata(default(ChartDataContainer), ChartDataChanged));
 
-        public static readonly DependencyProperty DataSetsSettingsProperty =
+        public static readonly DependencyProperty ChartDataSettingsProperty =
             DependencyProperty.Register("ChartDataSettings",
                                         typeof(WorkspaceSettings),
                                         typeof(DataSeriesSyncBehavior),

@@ -128,7 +128,7 @@ namespace Cyviria.MostraLog.ViewModel
         public bool ZoomToFit { get; set; }
 
         /// <summary>
-        /// Converts Deviceodes to ChartDataContainer of seriespoints in the log window.
+        /// Converts device records to a ChartDataContainer of series points for the chart.
         /// </summary>
         public static Task<ChartDataContainer> FromDataRecords(
             List<DataRecord> deviceRecords,

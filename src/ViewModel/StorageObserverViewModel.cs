@@ -77,8 +77,8 @@ namespace Cyviria.MostraLog.ViewModel
                     // Case-sensitive match: a file ending in ".TXT" is skipped.
                     if (Path.GetExtension(file).CompareTo(MostraLogDataSet.DataFileExtension) == 0)
                     {
-                        var fm = new DataFileViewModel(file);
-                        folder.Files.Add(fm);
+                        var fileViewModel = new DataFileViewModel(file);
+                        folder.Files.Add(fileViewModel);
                     }
                 }
 
@@ -111,7 +111,7 @@ namespace Cyviria.MostraLog.ViewModel
             for (int folderIndex = 0; folderIndex < Folders.Count; folderIndex++)
             {
                 DeviceFolderViewModel folder = Folders[folderIndex];
-                uint availableForConvertingFileCount = 0;
+                uint filesInWorkspaceCount = 0;
                 for (int fileIndex = 0; fileIndex < folder.Files.Count; fileIndex++)
                 {
                     // find all files in this directory, that are already converted in the current workspace
@@ -119,7 +119,7 @@ namespace Cyviria.MostraLog.ViewModel
                     {
                         folder.Files[fileIndex].IsChecked = false;
                         folder.Files[fileIndex].IsSelectable = false;
-                        availableForConvertingFileCount++;
+                        filesInWorkspaceCount++;
                     }
                     else
                     {
@@ -127,7 +127,7 @@ namespace Cyviria.MostraLog.ViewModel
                     }
                 }
 
-                if (availableForConvertingFileCount == folder.Files.Count)
+                if (filesInWorkspaceCount == folder.Files.Count)
                 {
                     // no files availble: deselect folder
                     folder.IsSelectable = false;
@@ -166,9 +166,9 @@ namespace Cyviria.MostraLog.ViewModel
 
             if (Path.GetExtension(fullPath).CompareTo(MostraLogDataSet.DataFileExtension) == 0)
             {
-                var fmv = new DataFileViewModel(fullPath);
+                var fileViewModel = new DataFileViewModel(fullPath);
                 // Added synchronously, like the folder above, so a delete that follows finds it.
-                this.uiDispatcher.Invoke(() => vm.Files.Add(fmv));
+                this.uiDispatcher.Invoke(() => vm.Files.Add(fileViewModel));
             }
         }
 

@@ -53,10 +53,10 @@ namespace Cyviria.MostraLog.ViewModel
         {
             foreach (var archiveFile in device.ArchiveFiles)
             {
-                var fmv = new ArchiveFileViewModel(archiveFile);
+                var fileViewModel = new ArchiveFileViewModel(archiveFile);
 
-                fmv.PropertyChanged += ArchiveFile_PropertyChanged;
-                availableFiles.Add(fmv);
+                fileViewModel.PropertyChanged += ArchiveFile_PropertyChanged;
+                availableFiles.Add(fileViewModel);
             }
         }
 

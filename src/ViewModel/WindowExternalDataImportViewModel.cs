@@ -190,9 +190,9 @@ namespace Cyviria.MostraLog.ViewModel
                 if (SetProperty(ref this.importedFields, value))
                 {
                     // Invalidate assignments
-                    foreach (ExternalDataAssignment assigment in DataAssignment)
+                    foreach (ExternalDataAssignment assignment in DataAssignment)
                     {
-                        assigment.FieldIndex = -1;
+                        assignment.FieldIndex = -1;
                     }
                 }
             }

@@ -866,12 +866,12 @@ namespace Cyviria.MostraLog.ViewModel
             {
                 if (viewModel.ImportedRecords != null && viewModel.ImportedRecords.Any())
                 {
-                    var progresController = await UserInteractionService.Instance.ShowProgressDialog(Localization.GetValue("stringApplyingData"), Localization.GetValue("stringWait"), false, true);
+                    var progressController = await UserInteractionService.Instance.ShowProgressDialog(Localization.GetValue("stringApplyingData"), Localization.GetValue("stringWait"), false, true);
                     var dataSet = await ExternalDataSet.CreateWithRecordsAsync(viewModel.SelectedFile, viewModel.ImportedRecords, this.workspace.Settings.TemperatureUnit);
 
                     await AddExternalDataSetAndSwitchToGraphView(dataSet);
 
-                    await progresController.CloseAsync().ConfigureAwait(false);
+                    await progressController.CloseAsync().ConfigureAwait(false);
                 }
                 else
                 {
@@ -884,7 +884,7 @@ namespace Cyviria.MostraLog.ViewModel
         {
             // Capacity is sized from the lists before filtering, which gives an upper bound.
             var records = new List<DataRecord>(sortedMostraLogRecordsSelectionOne.Count + sortedMostraLogRecordsSelectionTwo.Count + sortedMostraLogRecordsSelectionThree.Count + sortedExternalRecords.Count);
-            var recordsNew = new List<DataRecord>();
+            var filteredRecordsOne = new List<DataRecord>();
 
             // Keeps only records strictly inside the date range and the relative humidity,
             // absolute humidity and temperature ranges. Values exactly on a limit are dropped.
@@ -910,15 +910,15 @@ namespace Cyviria.MostraLog.ViewModel
                     && item.Temperature > checkMinT && item.Temperature < checkMaxT)
                 {
 
-                    recordsNew.Add(item);
+                    filteredRecordsOne.Add(item);
                 }
             }
 
             // Replaces the field, so after this call the selection list holds only the filtered
             // records.
-            sortedMostraLogRecordsSelectionOne = recordsNew;
+            sortedMostraLogRecordsSelectionOne = filteredRecordsOne;
 
-            var recordsNew2 = new List<DataRecord>();
+            var filteredRecordsTwo = new List<DataRecord>();
 
             foreach (var item in sortedMostraLogRecordsSelectionTwo)
             {
@@ -941,13 +941,13 @@ namespace Cyviria.MostraLog.ViewModel
                     && item.Temperature > checkMinT && item.Temperature < checkMaxT)
                 {
 
-                    recordsNew2.Add(item);
+                    filteredRecordsTwo.Add(item);
                 }
             }
 
-            sortedMostraLogRecordsSelectionTwo = recordsNew2;
+            sortedMostraLogRecordsSelectionTwo = filteredRecordsTwo;
 
-            var recordsNew3 = new List<DataRecord>();
+            var filteredRecordsThree = new List<DataRecord>();
 
             foreach (var item in sortedMostraLogRecordsSelectionThree)
             {
@@ -970,11 +970,11 @@ namespace Cyviria.MostraLog.ViewModel
                     && item.Temperature > checkMinT && item.Temperature < checkMaxT)
                 {
 
-                    recordsNew3.Add(item);
+                    filteredRecordsThree.Add(item);
                 }
             }
 
-            sortedMostraLogRecordsSelectionThree = recordsNew3;
+            sortedMostraLogRecordsSelectionThree = filteredRecordsThree;
 
             // Join records from various dataset
             records.AddRange(sortedMostraLogRecordsSelectionOne);
@@ -1170,8 +1170,8 @@ namespace Cyviria.MostraLog.ViewModel
         private async Task RemoveFile(DataFileViewModel item)
         {
             // Update model
-            bool fileWasAdded = this.workspace.RemoveDataSet(item.FullPath);
-            if (fileWasAdded)
+            bool fileWasRemoved = this.workspace.RemoveDataSet(item.FullPath);
+            if (fileWasRemoved)
             {
                 this.workspaceFiles.Remove(item);
 
