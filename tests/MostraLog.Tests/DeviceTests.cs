@@ -14,8 +14,9 @@ using Xunit;
 namespace MostraLog.Tests
 {
     /// <summary>
-    /// Jobs J2-J8 against the one in-memory logger of stubs/kernel32 (LD_PRELOAD). Its state outlives a
-    /// Device, so every test first sets what it checks; all device tests stay in this class to run in turn.
+    /// The logger jobs (clock, download, archive, clearing, configuration, renaming) against the one
+    /// in-memory logger of stubs/kernel32 (LD_PRELOAD). Its state outlives a Device, so every test first
+    /// sets what it checks; all device tests stay in this class to run in turn.
     /// </summary>
     public sealed class DeviceTests : IDisposable
     {
